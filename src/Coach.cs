@@ -162,7 +162,7 @@ namespace LORVOTIA {
                         Title = "The " + ws.Key + " session loses money",
                         Detail = ws.N + " trades opened in the " + ws.Key + " session made " + M(ws.Net, ccy) + ". Your best session is " + bs.Key + " (" + M(bs.Net, ccy) + ")." });
             }
-            var byHour = Group.By(trades, x => dayOf(x).Hour.ToString("00", Util.Inv), risk).Where(g => g.N >= MinGroup).OrderBy(g => g.Net).ToList();
+            var byHour = Group.By(trades, x => hub.Disp(x).Hour.ToString("00", Util.Inv), risk).Where(g => g.N >= MinGroup).OrderBy(g => g.Net).ToList();
             if (byHour.Count >= 4 && byHour[0].Net < 0)
                 outl.Add(new Insight { Level = "warn", Area = "Timing", Impact = byHour[0].Net * 0.7,
                     Title = "Worst hour: " + byHour[0].Key + ":00",

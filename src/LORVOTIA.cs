@@ -116,8 +116,8 @@ namespace LORVOTIA
 
             int y = 52;
             status = MainForm.Combo(160); status.Location = new Point(220, y);
-            status.Items.AddRange(new object[] { "Closed", "Open" });
-            status.SelectedItem = m.Status == "Open" ? "Open" : "Closed";
+            status.Items.AddRange(new object[] { "Closed", "Open", "Planned" });
+            status.SelectedItem = m.Status;
             if (status.SelectedIndex < 0) status.SelectedIndex = 0;
             status.SelectedIndexChanged += delegate { ShowFields(); };
             card.Controls.Add(L("Trade finished", 18, y + 3));
@@ -126,13 +126,13 @@ namespace LORVOTIA
 
             card.Controls.Add(L("Account", 18, y + 3));
             acct = MainForm.Combo(220); acct.Location = new Point(220, y);
-            acct.Items.Add(new MainForm.Item("", "Manual", "Unassigned"));
-            foreach (var a in f.S.Keys())
+            acct.Items.Add(new MainForm.Item("", "Manual"));
+            foreach (var a in f.H.Logins())
             {
                 // A hidden account is listed only when it is the one this trade already uses, so
                 // editing never drops its current account.
                 if (f.S.Meta(a).Hidden && a != AcctKeyOf()) continue;
-                acct.Items.Add(new MainForm.Item(a, f.H.Label(a), ""));
+                acct.Items.Add(new MainForm.Item(a, f.H.Label(a)));
             }
             // A new trade takes the account chosen in the main window, and an existing one keeps
             // its own. If neither is in the list, the first entry is selected.
@@ -164,28 +164,28 @@ namespace LORVOTIA
             card.Controls.Add(L("Open time", 18, y + 3));
             od = new DateTimePicker();
             od.Format = DateTimePickerFormat.Custom; od.CustomFormat = "yyyy-MM-dd"; od.Width = 130;
-            od.Location = new Point(220, y); od.Value = m.OpenUtc == DateTime.MinValue ? f.H.Clock.Date : m.OpenUtc.Date;
+            od.Location = new Point(220, y); od.Value = m.OpenUtc == DateTime.MinValue ? DateTime.Today : f.H.Disp(m.OpenUtc, m.Account).Date;
             card.Controls.Add(od);
             ot = new DateTimePicker();
             ot.Format = DateTimePickerFormat.Custom;
             ot.CustomFormat = "HH:mm";
             ot.ShowUpDown = true;                 // arrows, so the time cannot be typed wrongly
             ot.Width = 80;
-            ot.Location = new Point(360, y); ot.Value = m.OpenUtc == DateTime.MinValue ? DateTime.Today : m.OpenUtc;
+            ot.Location = new Point(360, y); ot.Value = m.OpenUtc == DateTime.MinValue ? DateTime.Today : f.H.Disp(m.OpenUtc, m.Account);
             card.Controls.Add(ot);
             y += 38;
 
             card.Controls.Add(L("Close time", 18, y + 3)); closeOnly.Add(card.Controls[card.Controls.Count - 1]);
             cd = new DateTimePicker();
             cd.Format = DateTimePickerFormat.Custom; cd.CustomFormat = "yyyy-MM-dd"; cd.Width = 130;
-            cd.Location = new Point(220, y); cd.Value = m.CloseUtc == DateTime.MinValue ? f.H.Clock.Date : m.CloseUtc.Date;
+            cd.Location = new Point(220, y); cd.Value = m.CloseUtc == DateTime.MinValue ? DateTime.Today : f.H.Disp(m.CloseUtc, m.Account).Date;
             card.Controls.Add(cd); closeOnly.Add(cd);
             ct = new DateTimePicker();
             ct.Format = DateTimePickerFormat.Custom;
             ct.CustomFormat = "HH:mm";
             ct.ShowUpDown = true;
             ct.Width = 80;
-            ct.Location = new Point(360, y); ct.Value = m.CloseUtc == DateTime.MinValue ? DateTime.Today : m.CloseUtc;
+            ct.Location = new Point(360, y); ct.Value = m.CloseUtc == DateTime.MinValue ? DateTime.Today : f.H.Disp(m.CloseUtc, m.Account);
             card.Controls.Add(ct); closeOnly.Add(ct);
             y += 38;
 

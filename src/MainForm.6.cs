@@ -162,7 +162,7 @@ public partial class MainForm {
     // ---------------- AI COACH ----------------
 
     void BuildCoach() {
-        Panel p = NewPage("coach", wide: false);
+        Panel p = NewPage("coach", false);
 
         // right hand panel: free form question box
         Panel rightBar = new Panel { Dock = DockStyle.Right, Width = 460, BackColor = Theme.Bg };
@@ -302,7 +302,7 @@ public partial class MainForm {
     // ---------------- GOALS ----------------
 
     void BuildGoals() {
-        Panel p = NewPage("goals", wide: true);
+        Panel p = NewPage("goals", true);
         CardPanel left = new CardPanel("My trading rules - one per line") { Location = new Point(0, 0), Size = new Size(620, 520) };
         gRules = Box(580, multi: true); gRules.Location = new Point(18, 44); gRules.Size = new Size(582, 400);
         gRules.Font = Theme.F(10.5f);

@@ -309,8 +309,8 @@ namespace LORVOTIA
                 using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 {
                     // The path is quoted so an install folder with spaces still starts.
-                    if (on) k.SetValue("BH Trade Journal", "\"" + Application.ExecutablePath + "\"");
-                    else k.DeleteValue("BH Trade Journal", false);
+                    if (on) k.SetValue("GALBENO Trade Journal", "\"" + Application.ExecutablePath + "\"");
+                    else k.DeleteValue("GALBENO Trade Journal", false);
                 }
             }
             catch (Exception ex) { Toast("Could not change start-up: " + ex.Message, true); }

@@ -163,7 +163,7 @@ namespace LORVOTIA
             content.Controls.Add(p); pages[key] = p; return p;
         }
 
-        public void Toast(string msg, bool bad)
+        public void Toast(string msg, bool bad = false)
         {
             toast.Text = DateTime.Now.ToString("HH:mm:ss") + "   " + msg;
             toast.ForeColor = bad ? Theme.Red : Theme.Gold;
@@ -176,7 +176,7 @@ namespace LORVOTIA
         {
             return new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = w, FlatStyle = FlatStyle.Flat, BackColor = Theme.Card2, ForeColor = Theme.Text, Font = Theme.Body };
         }
-        public static TextBox Box(int w, bool multi)
+        public static TextBox Box(int w, bool multi = false)
         {
             var t = new TextBox { Width = w, BackColor = Theme.Bg, ForeColor = Theme.Text, BorderStyle = BorderStyle.FixedSingle, Font = Theme.Body, Multiline = multi };
             if (multi) { t.ScrollBars = ScrollBars.Vertical; t.AcceptsReturn = true; }
@@ -296,7 +296,7 @@ namespace LORVOTIA
             // A failure in the coach becomes a visible insight, so the rest of the recompute and
             // the page refresh still happen.
             try { Ins = Coach.Analyse(SelClosed, H, DayOf); } catch (Exception ex) { Ins = new List<Insight> { new Insight { Title = "Coach error", Detail = ex.Message } }; }
-            RefreshPage(true);
+            RefreshPage(force);
             UpdateBadges();
         }
 

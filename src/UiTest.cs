@@ -41,7 +41,7 @@ namespace LORVOTIA
             try
             {
                 Paths.Ensure();
-                Sample.WriteFakeTerminals(DateTime.UtcNow, writeState: true);
+                Sample.WriteFakeTerminals(DateTime.UtcNow, online: true);
 
                 Store st = Store.Load();
                 var hub = new DataHub(st);
