@@ -1,0 +1,202 @@
+#!/usr/bin/env python3
+"""Stand-in for the AI providers' web services and the vendor's licence server, for runs and
+tests on this machine. It is not any of those services.
+
+    python3 stubs/stand_in_server.py [port]      (port 0 or none: any free port)
+
+Serves on 127.0.0.1 and prints "READY <port>" once it listens. Point the journal at it with
+LORVOTIA_HOST=http://127.0.0.1:<port>: that replaces the scheme, host and port of every address
+the journal uses, so the paths below are the real services' paths.
+
+  Groq        POST /openai/v1/chat/completions   GET /openai/v1/models   (Bearer key)
+  OpenRouter  POST /api/v1/chat/completions      GET /api/v1/models      (Bearer key)
+  Claude      POST /v1/messages                  GET /v1/models          (x-api-key, anthropic-version)
+  Gemini      POST /v1beta/models/<m>:generateContent?key=   GET /v1beta/models?key=
+  Ollama      POST /api/chat (stream false)      GET /api/tags           (no key)
+  GALBENO relay /api/ai/v1/...  and licence server /api/licence: always refused (403).
+
+A missing key gets the provider's kind of refusal, a model not in the list its kind of "model
+not found", and an answer is written from the request: the question and the figures read from
+the journal context.
+"""
+import json
+import re
+import sys
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import urlsplit, parse_qs
+
+MODELS = {
+    "groq": ["llama-3.3-70b-versatile", "llama-3.1-8b-instant"],
+    "openrouter": ["meta-llama/llama-3.3-70b-instruct:free", "deepseek/deepseek-chat-v3-0324:free"],
+    "claude": ["claude-sonnet-4-5", "claude-haiku-4-5"],
+    "gemini": ["text-embedding-004", "gemini-2.5-flash", "gemini-2.5-pro"],
+    "ollama": ["llama3.2:latest", "qwen2.5:7b"],
+}
+OPENAI = {"/openai/v1": "groq", "/api/v1": "openrouter"}
+
+
+def answer(who, model, system, user):
+    """The reply: the question asked and what the context says."""
+    m = re.search(r"Question:\s*(.*)\s*$", user, re.S)
+    q = (m.group(1) if m else user).strip()
+    lines = ["[stand-in %s, model %s] You asked: %s" % (who, model, q)]
+    m = re.search(r"Trades: (\d+), net P/L (-?[\d.]+), win rate ([\d.]+%)", user)
+    if m:
+        lines.append("Your journal shows %s trades, net %s, win rate %s." % m.groups())
+    else:
+        lines.append("I found no trade figures in the context (%d characters)." % len(user))
+    for w in re.findall(r"\b(\w[\w/.]*) n=(\d+) net=(-?[\d.]+) win=([\d.]+%)", user)[:3]:
+        lines.append("%s: %s trades, net %s, win rate %s." % w)
+    lines.append("Coach instructions received." if "coach" in system.lower() else "No coach instructions were sent.")
+    return "\n".join(lines)
+
+
+def known(who, model):
+    names = MODELS[who]
+    return model in names or (who == "ollama" and model + ":latest" in names)
+
+
+class Handler(BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
+    def log_message(self, fmt, *args):
+        sys.stderr.write("stand-in: " + (fmt % args) + "\n")
+
+    def send(self, code, obj):
+        b = json.dumps(obj).encode("utf-8")
+        self.send_response(code)
+        self.send_header("Content-Type", "application/json")
+        self.send_header("Content-Length", str(len(b)))
+        self.end_headers()
+        self.wfile.write(b)
+
+    def body(self):
+        n = int(self.headers.get("Content-Length") or 0)
+        try:
+            return json.loads(self.rfile.read(n).decode("utf-8")) if n else {}
+        except ValueError:
+            return None
+
+    def bearer(self):
+        h = self.headers.get("Authorization") or ""
+        return h[7:].strip() if h.startswith("Bearer ") else ""
+
+    def do_GET(self):
+        self.route("GET")
+
+    def do_POST(self):
+        self.route("POST")
+
+    def route(self, method):
+        u = urlsplit(self.path)
+        path, query = u.path, parse_qs(u.query)
+        data = self.body() if method == "POST" else {}
+        if data is None:
+            return self.send(400, {"error": {"message": "The request body is not valid JSON."}})
+        if path.startswith("/api/licence"):
+            return self.send(403, {"valid": False, "message": "Licence key not recognised."})
+        if path.startswith("/api/ai/"):
+            return self.send(403, {"error": {"message": "Licence not recognised: the GALBENO AI Coach is not available."}})
+        for base, who in OPENAI.items():
+            if path.startswith(base + "/"):
+                return self.openai(who, method, path[len(base):], data)
+        if path.startswith("/v1beta/"):
+            return self.gemini(method, path[len("/v1beta"):], query, data)
+        if path.startswith("/v1/"):
+            return self.claude(method, path[len("/v1"):], data)
+        if path in ("/api/chat", "/api/tags"):
+            return self.ollama(method, path, data)
+        self.send(404, {"error": {"message": "No such path on the stand-in: " + path}})
+
+    def openai(self, who, method, path, data):
+        if not self.bearer():
+            msg = "Invalid API Key" if who == "groq" else "No auth credentials found"
+            return self.send(401, {"error": {"message": msg, "type": "invalid_request_error", "code": "invalid_api_key"}})
+        if method == "GET" and path == "/models":
+            return self.send(200, {"object": "list", "data": [{"id": n, "object": "model"} for n in MODELS[who]]})
+        if method != "POST" or path != "/chat/completions":
+            return self.send(404, {"error": {"message": "Unknown endpoint " + path}})
+        msgs = data.get("messages") or []
+        roles = [m.get("role") for m in msgs]
+        if "user" not in roles:
+            return self.send(400, {"error": {"message": "messages must hold a user message"}})
+        model = data.get("model", "")
+        if not known(who, model):
+            if who == "groq":
+                return self.send(404, {"error": {"message": "The model `%s` does not exist or you do not have access to it." % model,
+                                                 "type": "invalid_request_error", "code": "model_not_found"}})
+            return self.send(400, {"error": {"message": "%s is not a valid model ID" % model, "code": 400}})
+        system = "".join(m.get("content", "") for m in msgs if m.get("role") == "system")
+        user = "".join(m.get("content", "") for m in msgs if m.get("role") == "user")
+        text = answer(who, model, system, user)
+        self.send(200, {"id": "chatcmpl-standin", "object": "chat.completion", "model": model,
+                        "choices": [{"index": 0, "message": {"role": "assistant", "content": text}, "finish_reason": "stop"}]})
+
+    def claude(self, method, path, data):
+        if not (self.headers.get("x-api-key") or "").strip():
+            return self.send(401, {"type": "error", "error": {"type": "authentication_error", "message": "x-api-key header is required"}})
+        if not self.headers.get("anthropic-version"):
+            return self.send(400, {"type": "error", "error": {"type": "invalid_request_error", "message": "anthropic-version: header is required"}})
+        if method == "GET" and path == "/models":
+            return self.send(200, {"data": [{"type": "model", "id": n, "display_name": n} for n in MODELS["claude"]], "has_more": False})
+        if method != "POST" or path != "/messages":
+            return self.send(404, {"type": "error", "error": {"type": "not_found_error", "message": "Not found"}})
+        if "max_tokens" not in data or not data.get("messages"):
+            return self.send(400, {"type": "error", "error": {"type": "invalid_request_error", "message": "max_tokens and messages are required"}})
+        model = data.get("model", "")
+        if not known("claude", model):
+            return self.send(404, {"type": "error", "error": {"type": "not_found_error", "message": "model: " + model}})
+        user = "".join(m.get("content", "") for m in data["messages"] if m.get("role") == "user")
+        text = answer("claude", model, data.get("system", ""), user)
+        self.send(200, {"id": "msg_standin", "type": "message", "role": "assistant", "model": model,
+                        "content": [{"type": "text", "text": text}], "stop_reason": "end_turn"})
+
+    def gemini(self, method, path, query, data):
+        if not (query.get("key") or [""])[0].strip():
+            return self.send(403, {"error": {"code": 403, "status": "PERMISSION_DENIED",
+                                             "message": "Method doesn't allow unregistered callers. Please use an API key."}})
+        if method == "GET" and path == "/models":
+            return self.send(200, {"models": [{"name": "models/" + n, "supportedGenerationMethods": ["embedContent" if "embedding" in n else "generateContent"]} for n in MODELS["gemini"]]})
+        m = re.match(r"^/models/([^/:]+):generateContent$", path)
+        if method != "POST" or not m:
+            return self.send(404, {"error": {"code": 404, "status": "NOT_FOUND", "message": "Unknown endpoint " + path}})
+        model = m.group(1)
+        if not known("gemini", model) or "embedding" in model:
+            return self.send(404, {"error": {"code": 404, "status": "NOT_FOUND",
+                                             "message": "models/%s is not found for API version v1beta, or is not supported for generateContent." % model}})
+        parts = lambda c: "".join(p.get("text", "") for p in (c or {}).get("parts", []))
+        user = "".join(parts(c) for c in data.get("contents", []) if c.get("role", "user") == "user")
+        if not user:
+            return self.send(400, {"error": {"code": 400, "status": "INVALID_ARGUMENT", "message": "contents is not specified"}})
+        text = answer("gemini", model, parts(data.get("systemInstruction")), user)
+        self.send(200, {"candidates": [{"content": {"parts": [{"text": text}], "role": "model"}, "finishReason": "STOP"}],
+                        "modelVersion": model})
+
+    def ollama(self, method, path, data):
+        if path == "/api/tags":
+            return self.send(200, {"models": [{"name": n, "model": n} for n in MODELS["ollama"]]})
+        if method != "POST":
+            return self.send(405, {"error": "method not allowed"})
+        model = data.get("model", "")
+        if not known("ollama", model):
+            return self.send(404, {"error": "model \"%s\" not found, try pulling it first" % model})
+        if data.get("stream", True) is not False:
+            return self.send(400, {"error": "the stand-in only answers stream false"})
+        msgs = data.get("messages") or []
+        system = "".join(m.get("content", "") for m in msgs if m.get("role") == "system")
+        user = "".join(m.get("content", "") for m in msgs if m.get("role") == "user")
+        self.send(200, {"model": model, "message": {"role": "assistant", "content": answer("ollama", model, system, user)}, "done": True})
+
+
+def main():
+    port = int(sys.argv[1]) if len(sys.argv) > 1 else 0
+    server = ThreadingHTTPServer(("127.0.0.1", port), Handler)
+    print("READY %d" % server.server_address[1], flush=True)
+    try:
+        server.serve_forever()
+    except KeyboardInterrupt:
+        pass
+
+
+if __name__ == "__main__":
+    main()
