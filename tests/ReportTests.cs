@@ -113,6 +113,7 @@ namespace LORVOTIA.Tests
                 foreach (var p in Process.GetProcesses())
                     if (!before.Contains(p.Id) && CommandLine(p).Contains(local)) try { p.Kill(); } catch { }
                 Environment.SetEnvironmentVariable("LORVOTIA_LOCAL", null);
+                try { Directory.Delete(local, true); } catch { }
             }
         }
     }
