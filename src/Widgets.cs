@@ -19,8 +19,8 @@ namespace LORVOTIA
             Padding = new Padding(16, string.IsNullOrEmpty(title) ? 14 : 38, 16, 14); // title lives in the top strip
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
         }
-        /// <summary>Makes the card just tall enough for its lowest child plus the bottom padding.</summary>
-        public void ResizeToFit() { Height = Controls.Cast<Control>().Max(c => c.Bottom) + Padding.Bottom; }
+        /// <summary>Makes the card just tall enough for its lowest child.</summary>
+        public void ResizeToFit() { Height = Controls.Cast<Control>().Max(c => c.Bottom); }
         protected override void OnPaint(PaintEventArgs e)
         {
             var g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
