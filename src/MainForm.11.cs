@@ -18,7 +18,7 @@ namespace LORVOTIA
         public ToolTip tips = new ToolTip();
         internal DateTime diaryDate = DateTime.Today;
 
-        string page = "", selSig = "", acctSig = "", balloonKey = "", anaSig = "", dashSig = "", folioSig = "", coachSig = "", tradesSig = "";
+        string acctSig, page = "", selSig = "", balloonKey = "", anaSig = "", dashSig = "", folioSig = "", coachSig = "", tradesSig = "";
         readonly Dictionary<string, Panel> pages = new Dictionary<string, Panel>();
         bool fillingAcct, firstBuild = true, loadingDiary, diaryDirty, loadingSettings, sortDesc = true;
         DateTime customFrom = DateTime.Today.AddDays(-29), customTo = DateTime.Today;

@@ -280,9 +280,9 @@ namespace LORVOTIA
             PeriodRange(out from, out to);
             // This signature covers every input that changes the selection or its stats. Without
             // force, an unchanged signature skips the whole rebuild. Any new input that affects
-            // Sel or St must be added here, or a change to it won't show until something else
+            // Sel, St or Ins must be added here, or a change to it won't show until something else
             // changes.
-            string sig = H.Version + "|" + AcctKey + "|" + fPeriod.SelectedIndex + "|" + from.Ticks + "|" + to.Ticks + "|" + S.Settings.Get("time","") + "|" + S.Journal.Count + "|" + S.Settings.Get("risk","");
+            string sig = H.Version + "|" + AcctKey + "|" + fPeriod.SelectedIndex + "|" + from.Ticks + "|" + to.Ticks + "|" + S.Settings.Get("time","") + "|" + S.Journal.Count + "|" + S.Settings.Get("risk","") + "|" + S.Settings.Get("maxTrades","") + "|" + S.Settings.Get("dayLoss","");
             if (!force && sig == selSig) return;
             selSig = sig;
             S.Settings.Set("acct", AcctKey);
