@@ -126,7 +126,7 @@ namespace LORVOTIA
             Shown += (s, e) => timer.Start();
             Resize += tw;
             FormClosing += tx;
-            FormClosed += (s, e) => timer.Dispose();
+            Disposed += (s, e) => timer.Dispose();
             Recompute(true);
             Show("dash");
         }

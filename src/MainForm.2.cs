@@ -10,10 +10,10 @@ namespace LORVOTIA
     public partial class MainForm : Form
     {
         // -------------------------------------------------------------------- terminals
-        void RescanTerminals(bool quiet)
+        bool RescanTerminals(bool quiet)
         {
             try { terms = TerminalScanner.Scan(ex5, ex4); }
-            catch (Exception e) { if (!quiet) Toast("Scan failed: " + e.Message, true); return; }
+            catch (Exception e) { if (!quiet) Toast("Scan failed: " + e.Message, true); return false; }
             // Detect terminals that appeared after the last scan (e.g. the user started one)
             var fresh = terms.Where(delegate(TerminalInfo t) { return !knownTerms.Contains(t.Key + t.InstallDir); }).ToList();
             // On the first scan every terminal is new, so the list is recorded silently and the
@@ -22,14 +22,17 @@ namespace LORVOTIA
             // knownTerms only grows, so a terminal that is removed and then returns is not
             // reported again.
             foreach (TerminalInfo t in terms) knownTerms.Add(t.Key + t.InstallDir);
-            if (!first && fresh.Count > 0)
+            // Install runs quietly whenever any terminal lacks the add-on or has an older copy.
+            // Quiet mode skips terminals that already have it. It runs before the announcement,
+            // so its toast does not replace it. Returns whether a new terminal was announced.
+            if (terms.Any(delegate(TerminalInfo t) { return t.EaState == "Missing" || t.EaState == "Update"; })) InstallAll(true);
+            bool told = !first && fresh.Count > 0;
+            if (told)
                 Toast("New terminal found: " + string.Join(", ", fresh.Select(delegate(TerminalInfo t) { return t.Platform + " " + t.Name; })) +
                     (fresh.Any(delegate(TerminalInfo t) { return t.DataDir == ""; }) ? " - start it once, then" : " - the journal EA is installed;") +
                     " drag it onto a chart there.", false);
-            // Install runs quietly whenever any terminal lacks the add-on or has an older copy.
-            // Quiet mode skips terminals that already have it.
-            if (terms.Any(delegate(TerminalInfo t) { return t.EaState == "Missing" || t.EaState == "Update"; })) InstallAll(true);
             if (page == "term") FillTerminalGrid();
+            return told;
         }
 
         void InstallAll(bool quiet)

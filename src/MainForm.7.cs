@@ -18,7 +18,7 @@ namespace LORVOTIA
             var inst = BButton.Primary("INSTALL EA IN ALL", 190);
             inst.Location = new Point(0, 4); inst.Click += (s, e) => InstallAll(false);
             var rescan = new BButton("RESCAN", 110); rescan.Location = new Point(202, 4);
-            rescan.Click += (s, e) => { RescanTerminals(false); Toast("Found " + terms.Count + " terminal(s)."); };
+            rescan.Click += (s, e) => { if (!RescanTerminals(false)) Toast("Found " + terms.Count + " terminal(s)."); };
             var open = new BButton("START TERMINAL", 160); open.Location = new Point(324, 4);
             open.Click += (s, e) =>
             {
