@@ -64,6 +64,9 @@ namespace LORVOTIA.Tests
             return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
         }
 
+        /// <summary>The toast line under the pages.</summary>
+        public static string Toast(MainForm f) { return Field<Label>(f, "toast").Text; }
+
         /// <summary>Calls a private method of the form, as the page's own handlers do.</summary>
         public static object Call(object o, string name, params object[] args)
         {

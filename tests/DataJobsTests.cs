@@ -13,7 +13,6 @@ namespace LORVOTIA.Tests
     /// <summary>Terminals, settings, backups and import (jobs 16 to 19), used through the window.</summary>
     public class DataJobsTests
     {
-        static string Toast(MainForm f) { return App.Field<Label>(f, "toast").Text; }
 
         /// <summary>Types a full path into Mono's file dialog and presses its Open button.</summary>
         static void Pick(Form d, string file)
@@ -54,7 +53,7 @@ namespace LORVOTIA.Tests
                     // The start installed it quietly; INSTALL EA IN ALL puts the stand-ins back.
                     File.Delete(ea5); File.Delete(ea4);
                     App.Click(f, "INSTALL EA IN ALL");
-                    Assert.Contains("Journal EA installed in 2 terminal(s).", Toast(f));
+                    Assert.Contains("Journal EA installed in 2 terminal(s).", App.Toast(f));
                     Assert.Equal(Payload.Ex5, File.ReadAllBytes(ea5));
                     Assert.Equal(Payload.Ex4, File.ReadAllBytes(ea4));
                     Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.Equal("Installed - drag onto a chart", r.Cells[3].Value));
@@ -68,7 +67,7 @@ namespace LORVOTIA.Tests
                     File.WriteAllText(Path.Combine(port, "FreshMT5", "terminal64.exe"), "");
                     App.Answer(DialogResult.OK, d => ((FolderBrowserDialog)d.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(d)).SelectedPath = port);
                     App.Click(f, "ADD FOLDER…");
-                    Assert.Contains("New terminal found: MT5 FreshMT5 - start it once, then drag it onto a chart there.", Toast(f));
+                    Assert.Contains("New terminal found: MT5 FreshMT5 - start it once, then drag it onto a chart there.", App.Toast(f));
                     var fresh = grid.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells[1].Value == "FreshMT5");
                     Assert.Equal("Run once", fresh.Cells[3].Value);
                     grid.CurrentCell = fresh.Cells[0];
@@ -77,8 +76,8 @@ namespace LORVOTIA.Tests
                     // RESCAN announces a terminal that appeared since, after putting the EA in.
                     string late = Terminal("CCC", "MQL5");
                     App.Click(f, "RESCAN");
-                    Assert.Contains("New terminal found: MT5", Toast(f));
-                    Assert.Contains("the journal EA is installed;", Toast(f));
+                    Assert.Contains("New terminal found: MT5", App.Toast(f));
+                    Assert.Contains("the journal EA is installed;", App.Toast(f));
                     Assert.True(File.Exists(Path.Combine(late, @"MQL5/Experts/GALBENO Technical Solutions/GALBENO Trade Journal.ex5")));
                     Assert.Equal(4, grid.Rows.Count);
                     f.Close();
@@ -185,7 +184,7 @@ namespace LORVOTIA.Tests
                 f.Show("settings");
                 App.Click(f, "BACK UP NOW");
                 Assert.Equal(2, zips());
-                string zip = Path.Combine(Paths.Backups, Toast(f).Split(new[] { "Backup saved: " }, StringSplitOptions.None)[1]);
+                string zip = Path.Combine(Paths.Backups, App.Toast(f).Split(new[] { "Backup saved: " }, StringSplitOptions.None)[1]);
                 App.Click(f, "REMOVE SAMPLE DATA");
                 Assert.Empty(f.S.Manual);
 
@@ -196,7 +195,7 @@ namespace LORVOTIA.Tests
                 App.Answer(DialogResult.OK, d => { asked = App.Answer(DialogResult.Yes); Pick(d, other); });
                 App.Click(f, "RESTORE BACKUP…");
                 Assert.Contains("Restore other.zip?", asked.Single());
-                Assert.Contains("Restore failed: That zip is not a GALBENO Trade Journal backup.", Toast(f));
+                Assert.Contains("Restore failed: That zip is not a GALBENO Trade Journal backup.", App.Toast(f));
                 Assert.Equal(2, zips());
 
                 // After the Yes, RestoreBackup unpacks the backup and restarts the program, which a
@@ -232,12 +231,12 @@ namespace LORVOTIA.Tests
                 var all = f.H.All.Where(t => !t.IsPlanned).ToList();
                 File.WriteAllText(Path.Combine(root, "journal.csv"), f.TradesCsv(all), new UTF8Encoding(true));
                 import("journal.csv", null, 1);
-                Assert.StartsWith("Imported " + all.Count + " trades.", Toast(f).Substring(11));
+                Assert.StartsWith("Imported " + all.Count + " trades.", App.Toast(f).Substring(11));
                 var a = all.First(); var b = f.S.Manual.First(m => m.Account == "journal" && m.Symbol == a.Symbol && m.NetPL == Math.Round(a.Net, 2));
                 Assert.Equal(a.OpenUtc.ToString("yyyy-MM-dd HH:mm:ss"), b.OpenUtc.ToString("yyyy-MM-dd HH:mm:ss"));
                 Assert.Equal(new object[] { a.Side, a.Lots, "Import" }, new object[] { b.Side, b.Lots, b.Source });
                 import("journal.csv", null, 1);
-                Assert.Contains("Imported 0 trades (" + all.Count + " duplicates skipped).", Toast(f));
+                Assert.Contains("Imported 0 trades (" + all.Count + " duplicates skipped).", App.Toast(f));
 
                 // Another platform's history export: account lines first, a deposit row, gross profit.
                 File.WriteAllText(Path.Combine(root, "history.csv"), "Trade History Report\nAccount: 5012345 (USD)\n" +
@@ -246,7 +245,7 @@ namespace LORVOTIA.Tests
                     "2024.03.04 09:15:00,2024.03.04 11:40:00,Buy,EURUSD,0.50,1.08410,1.08650,1.08810,1.08210,-3.50,0.00,120.00\n" +
                     "2024.03.05 14:02:00,2024.03.05 15:30:00,Sell,XAUUSD,1.00,2101.50,2104.20,2090.00,2106.00,-7.00,-1.20,-270.00\n");
                 import("history.csv", "FX Live", 1);
-                Assert.Contains("Imported 2 trades. 1 row(s) skipped", Toast(f));
+                Assert.Contains("Imported 2 trades. 1 row(s) skipped", App.Toast(f));
                 var x = f.S.Manual.Single(m => m.Account == "FX Live" && m.Symbol == "XAUUSD");
                 Assert.Equal(new object[] { -1, 1.0, -278.2, 2104.2, 88.0 }, new object[] { x.Side, x.Lots, Math.Round(x.NetPL, 2), x.ClosePrice, (x.CloseUtc - x.OpenUtc).TotalMinutes });
 

@@ -14,20 +14,12 @@ namespace LORVOTIA.Tests
 {
     public class ReportTests
     {
-        static string Fresh(string what)
-        {
-            string d = Path.Combine(Path.GetTempPath(), "lorvotia_" + what + "_" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("LORVOTIA_ROOT", d);
-            Environment.SetEnvironmentVariable("LORVOTIA_UITEST", "1");
-            return d;
-        }
-
         static int Count(string s, string part) { return Regex.Matches(s, Regex.Escape(part)).Count; }
 
         [Fact]
         public void ReportShowsTheChosenView()
         {
-            Fresh("report");
+            App.Fresh("report");
             using (var f = new MainForm())
             {
                 string empty = Report.Html(f);
@@ -38,7 +30,7 @@ namespace LORVOTIA.Tests
 
                 Sample.Load(f.S); f.H.Build(); f.Recompute(true);
                 // the filter band: the first sample account instead of All accounts
-                var acct = f.Controls.Cast<Control>().SelectMany(All).OfType<ComboBox>().First(c => c.Items.Count > 1 && c.Items[0] is MainForm.Item);
+                var acct = f.Controls.Cast<Control>().SelectMany(App.All).OfType<ComboBox>().First(c => c.Items.Count > 1 && c.Items[0] is MainForm.Item);
                 acct.SelectedIndex = 1;
                 string key = ((MainForm.Item)acct.SelectedItem).Key;
                 Assert.Equal(key, f.AcctKey);
@@ -64,12 +56,10 @@ namespace LORVOTIA.Tests
             }
         }
 
-        static IEnumerable<Control> All(Control c) { return new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All)); }
-
         [Fact]
         public void CrashReportAppendsToTheLog()
         {
-            Fresh("crash");
+            App.Fresh("crash");
             Crash.Report(new InvalidOperationException("first boom"), false);
             // with true, but no dialog under LORVOTIA_UITEST=1; a missing exception is logged too
             Crash.Report(new ArgumentException("second boom"), true);
@@ -88,7 +78,7 @@ namespace LORVOTIA.Tests
         [Fact]
         public void InstallLeavesTheProgramInLocalApp()
         {
-            Fresh("install");
+            App.Fresh("install");
             string local = Path.Combine(Path.GetTempPath(), "lorvotia_local_" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("LORVOTIA_LOCAL", local);
             var before = new HashSet<int>(Process.GetProcesses().Select(p => p.Id));

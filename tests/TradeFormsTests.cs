@@ -16,7 +16,6 @@ namespace LORVOTIA.Tests
         static void Set(Form d, string box, string text) { F<TextBox>(d, box).Text = text; }
         static void SetTimes(Form d, string date, string time, DateTime shown) { F<DateTimePicker>(d, date).Value = shown.Date; F<DateTimePicker>(d, time).Value = shown; }
         static void Account(Form d, string login) { var a = F<ComboBox>(d, "acct"); a.SelectedItem = a.Items.Cast<MainForm.Item>().First(i => i.Key == login); }
-        static string Toast(MainForm f) { return App.Field<Label>(f, "toast").Text; }
 
         /// <summary>
         /// A main window over the fake terminals' files, once their first poll has been read; with
@@ -143,7 +142,7 @@ namespace LORVOTIA.Tests
                 Assert.Contains("Delete this trade", confirm.Single());
                 Assert.DoesNotContain(m, f.S.Manual);
                 Assert.DoesNotContain(f.H.All, t => t.Manual == m);
-                Assert.Contains("Trade deleted.", Toast(f));
+                Assert.Contains("Trade deleted.", App.Toast(f));
             }
         }
 
@@ -197,7 +196,7 @@ namespace LORVOTIA.Tests
                 App.Click(f, "+  NEW TRADE");
                 var plan = f.S.Manual.Single(m => m.Id != "P1");
                 Assert.Equal("Planned", plan.Status);
-                Assert.Contains("Plan saved.", Toast(f));
+                Assert.Contains("Plan saved.", App.Toast(f));
 
                 // saved again unchanged, a plan stays a plan: the user's and the sample's P1
                 foreach (var m in new[] { plan, f.S.Manual.Single(x => x.Id == "P1") })
