@@ -26,12 +26,8 @@ namespace LORVOTIA.Tests
             var s = Store.Load();
             s.Manual.AddRange(trades);
             foreach (var a in starts) s.Meta(a.Item1).StartBalance = a.Item2;
-            s.Settings.Set("welcomed", "1");
             s.SaveAll();
-            var f = new MainForm();
-            f.Show();
-            App.Pump(200);
-            return f;
+            return App.Open(200);
         }
 
         // account Hand, start 1000: Mon +100, -50, +30; Tue -20, then +40 opened 10 min after that loss

@@ -23,6 +23,16 @@ namespace LORVOTIA.Tests
             return d;
         }
 
+        /// <summary>The main window on the current data folder, shown past the first-run welcome.</summary>
+        public static MainForm Open(int pump)
+        {
+            var f = new MainForm();
+            f.S.Settings.Set("welcomed", "1");
+            f.Show();
+            Pump(pump);
+            return f;
+        }
+
         /// <summary>A shown main window with the sample data loaded, as after the welcome's Yes.</summary>
         public static MainForm WithSample()
         {

@@ -18,12 +18,8 @@ namespace LORVOTIA.Tests
             Sample.WriteFakeTerminals(DateTime.UtcNow, true);
             var s = Store.Load();
             s.Manual.AddRange(manual);
-            s.Settings.Set("welcomed", "1");
             s.SaveAll();
-            var f = new MainForm();
-            f.Show();
-            App.Pump(300);
-            return f;
+            return App.Open(300);
         }
 
         static void Mouse(Control c, string on, int x, int y)

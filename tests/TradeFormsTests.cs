@@ -27,11 +27,7 @@ namespace LORVOTIA.Tests
             Paths.Ensure();
             Sample.WriteFakeTerminals(DateTime.UtcNow, true);
             if (journal) { var st = Store.Load(); var hub = new DataHub(st); hub.Poll(); Sample.JournalFake(st, hub); }
-            var f = new MainForm();
-            f.S.Settings.Set("welcomed", "1");
-            f.Show();
-            App.Pump(1500);
-            return f;
+            return App.Open(1500);
         }
 
         static void DoubleClickTrade(MainForm f, string key)
