@@ -20,7 +20,7 @@ namespace LORVOTIA
 
         string acctSig, page = "", selSig = "", balloonKey = "", anaSig = "", dashSig = "", folioSig = "", coachSig = "", tradesSig = "";
         readonly Dictionary<string, Panel> pages = new Dictionary<string, Panel>();
-        bool fillingAcct, firstBuild = true, loadingDiary, diaryDirty, loadingSettings, sortDesc = true;
+        bool fillingAcct, firstBuild = true, loadingDiary, diaryDirty, loadingSettings, sortDesc = true, restoring;
         DateTime customFrom = DateTime.Today.AddDays(-29), customTo = DateTime.Today;
         int tickCount, sortCol;
         readonly HashSet<string> seenKeys = new HashSet<string>(), knownTerms = new HashSet<string>();

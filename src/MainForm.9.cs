@@ -366,9 +366,10 @@ namespace LORVOTIA
 
         /// <summary>
         /// Startup order matters: terminals are scanned and polled before the history is built and
-        /// stats are recomputed, so the first tick sees fresh data.
+        /// stats are recomputed, so the first tick sees fresh data. The history present at start
+        /// is taken in as seen, so the first trade that closes afterwards is announced.
         /// </summary>
-        void tv(object s, EventArgs e) { RescanTerminals(true); H.Poll(); H.Build(); Recompute(true); OnTick(); Backup.AutoDaily();
+        void tv(object s, EventArgs e) { RescanTerminals(true); H.Poll(); H.Build(); NotifyNewTrades(); Recompute(true); OnTick(); Backup.AutoDaily();
             // The LORVOTIA_PAGE environment variable can open a named page at startup; unknown
             // names are ignored.
             string env = Environment.GetEnvironmentVariable("LORVOTIA_PAGE"); if (!string.IsNullOrEmpty(env) && pages.ContainsKey(env)) Show(env);
@@ -379,7 +380,7 @@ namespace LORVOTIA
         /// <summary>
         /// Minimizing hides the window to the tray only when the tray setting is on.
         /// </summary>
-        void tw(object s, EventArgs e) { if (WindowState == FormWindowState.Minimized && S.Settings.Flag("tray", false)) { Hide(); tray.Visible = true; } }
+        void tw(object s, EventArgs e) { if (!restoring && WindowState == FormWindowState.Minimized && S.Settings.Flag("tray", false)) { Hide(); tray.Visible = true; } }
 
         /// <summary>
         /// Each shutdown step has its own catch, so a failed diary save still lets the tray icon be

@@ -27,9 +27,10 @@ namespace LORVOTIA
         }
         /// <summary>
         /// The window is shown before its state is restored, so it comes back visible and
-        /// normal-sized from a minimized tray state.
+        /// normal-sized from a minimized tray state. Mono raises Resize inside Show while the
+        /// state still reads Minimized; restoring keeps tw from hiding the window again.
         /// </summary>
-        private void RestoreFromTray() { Show(); WindowState = FormWindowState.Normal; Activate(); }
+        private void RestoreFromTray() { restoring = true; Show(); WindowState = FormWindowState.Normal; restoring = false; Activate(); }
 
         private void BuildShell()
         {
