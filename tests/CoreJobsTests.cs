@@ -2,10 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.InteropServices;
+using System.Diagnostics;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 namespace LORVOTIA.Tests
 {
@@ -153,6 +154,48 @@ namespace LORVOTIA.Tests
         }
 
         [Fact]
+        public void SevenTradesAtStartPaintAndTheFirstTradeClosedAfterwardsIsAnnounced()
+        {
+            // one account whose history fills the Recent trades grid with exactly 7 rows, its
+            // 36 + 7 x 30 px just inside the grid's 248 px
+            App.Fresh("history");
+            Directory.CreateDirectory(Paths.Common);
+            for (int i = 1; i <= 7; i++) CloseTrade("5550001", "100" + i);
+            var f = new MainForm();
+            Closing(f, () =>
+            {
+                // A grid that keeps repainting never lets the start return: the watchdog ends the wait.
+                var ui = Thread.CurrentThread;
+                var started = new ManualResetEvent(false);
+                bool hung = false, sidePainted = false, headerPainted = false;
+                App.Field<Panel>(f, "side").Paint += (s, e) => sidePainted = true;
+                App.Field<Panel>(f, "header").Paint += (s, e) => headerPainted = true;
+                new Thread(() => { if (!started.WaitOne(30000)) { hung = true; ui.Abort(); } }) { IsBackground = true }.Start();
+                try
+                {
+                    f.S.Settings.Set("welcomed", "1");
+                    f.Show();
+                    App.Pump(500);
+                    started.Set();
+                }
+                catch (ThreadAbortException) { Thread.ResetAbort(); }
+                Assert.False(hung, "the window never finished its first paint");
+                Assert.Equal(7, App.Field<DataGridView>(f, "dRecentGrid").Rows.Count);
+                Assert.True(sidePainted && headerPainted);
+                Assert.Equal("", App.Toast(f));
+
+                // the history was taken in silently; the next close is announced
+                Environment.SetEnvironmentVariable("LORVOTIA_UITEST", "0");
+                string key;
+                try { key = CloseTrade("5550001", "1008"); Until(() => f.SelClosed.Count == 8, 3000); }
+                finally { Environment.SetEnvironmentVariable("LORVOTIA_UITEST", "1"); }
+                Assert.Contains("XAUUSD BUY closed +246.50", App.Toast(f));
+                Assert.Equal(key, App.Field<string>(f, "balloonKey"));
+                Assert.True(App.Field<NotifyIcon>(f, "tray").Visible);
+            });
+        }
+
+        [Fact]
         public void EveryPageShowsTheChosenAccountAndPeriodAndACustomPeriodIsNeverInverted()
         {
             App.Fresh("filter");
@@ -204,74 +247,63 @@ namespace LORVOTIA.Tests
             });
         }
 
-        [DllImport("libX11")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
-        [DllImport("libX11")] static extern int XChangeProperty(IntPtr display, IntPtr w, IntPtr property, IntPtr type, int format, int mode, IntPtr[] data, int n);
-        [DllImport("libX11")] static extern int XDeleteProperty(IntPtr display, IntPtr w, IntPtr property);
-        [DllImport("libX11")] static extern int XFlush(IntPtr display);
-
-        /// <summary>
-        /// Xvfb runs no window manager, so nothing answers the program's requests to minimise or
-        /// restore. This does the window manager's part: it marks the window hidden
-        /// (_NET_WM_STATE_HIDDEN), which Mono reads back as FormWindowState.Minimized, or clears it.
-        /// </summary>
-        static void WindowManager(Form f, bool minimised)
-        {
-            var display = (IntPtr)typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("DisplayHandle", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            var w = App.Field<IntPtr>(Hwnd(f), "whole_window");
-            var state = XInternAtom(display, "_NET_WM_STATE", false);
-            if (minimised) XChangeProperty(display, w, state, (IntPtr)4, 32, 0, new[] { XInternAtom(display, "_NET_WM_STATE_HIDDEN", false) }, 1);
-            else XDeleteProperty(display, w, state);
-            XFlush(display);
-            App.Pump(300);
-        }
-
-        static object Hwnd(Form f) { return typeof(Form).Assembly.GetType("System.Windows.Forms.Hwnd").GetMethod("ObjectFromHandle").Invoke(null, new object[] { f.Handle }); }
-
         [Fact]
         public void MinimisingWithTheTraySwitchHidesToTheTrayWhoseMenuRestoresAndExits()
         {
+            // openbox does the window manager's part: it minimises and restores on the program's request
             App.Fresh("tray");
-            var f = App.WithSample();
-            Closing(f, () =>
+            var wm = Process.Start(new ProcessStartInfo("openbox", "--sm-disable") { UseShellExecute = false });
+            try
             {
-                var tray = App.Field<NotifyIcon>(f, "tray");
+                App.Pump(1000);
+                var f = App.WithSample();
+                Closing(f, () =>
+                {
+                    var tray = App.Field<NotifyIcon>(f, "tray");
+                    Action minimise = () => { f.WindowState = FormWindowState.Minimized; App.Pump(500); };
 
-                // the switch off: minimising leaves the window as it is, no tray icon
-                f.WindowState = FormWindowState.Minimized;
-                WindowManager(f, true);
-                Assert.Equal(FormWindowState.Minimized, f.WindowState);
-                Assert.True(f.Visible);
-                Assert.False(tray.Visible);
-                f.WindowState = FormWindowState.Normal;
-                WindowManager(f, false);
+                    // the switch off: minimising leaves the window as it is, no tray icon
+                    minimise();
+                    Assert.Equal(FormWindowState.Minimized, f.WindowState);
+                    Assert.True(f.Visible);
+                    Assert.False(tray.Visible);
+                    f.WindowState = FormWindowState.Normal;
+                    App.Pump(500);
 
-                // the switch on in Settings: minimising hides the window into the tray
-                f.Show("settings");
-                App.Click(App.Field<CheckBox>(f, "sTray"));
-                Assert.Equal("1", Store.Load().Settings.Get("tray", ""));
-                f.WindowState = FormWindowState.Minimized;
-                WindowManager(f, true);
-                Assert.False(f.Visible);
-                Assert.False(App.Field<bool>(Hwnd(f), "mapped"));
-                Assert.True(tray.Visible);
+                    // the switch on in Settings: minimising hides the window into the tray
+                    f.Show("settings");
+                    App.Click(App.Field<CheckBox>(f, "sTray"));
+                    Assert.Equal("1", Store.Load().Settings.Get("tray", ""));
+                    minimise();
+                    Assert.False(f.Visible);
+                    Assert.True(tray.Visible);
 
-                // the menu: "Open" puts the window back on the screen, "Exit" closes the program
-                var menu = tray.ContextMenuStrip.Items;
-                Assert.Equal("Open GALBENO Trade Journal", menu[0].Text);
-                menu[0].PerformClick();
-                App.Pump(200);
-                Assert.True(App.Field<bool>(Hwnd(f), "mapped"));
-                WindowManager(f, false);
-                Assert.Equal(FormWindowState.Normal, f.WindowState);
-                bool closed = false;
-                f.FormClosed += (s, e) => closed = true;
-                Assert.Equal("Exit", menu[1].Text);
-                menu[1].PerformClick();
-                App.Pump(200);
-                Assert.True(closed);
-                Assert.True(f.IsDisposed);
-                Assert.False(tray.Visible);
-            });
+                    // the menu's Open and a double-click on the icon each bring it back
+                    var menu = tray.ContextMenuStrip.Items;
+                    Assert.Equal("Open GALBENO Trade Journal", menu[0].Text);
+                    menu[0].PerformClick();
+                    App.Pump(500);
+                    Assert.True(f.Visible);
+                    Assert.Equal(FormWindowState.Normal, f.WindowState);
+                    minimise();
+                    Assert.False(f.Visible);
+                    App.Call(tray, "OnDoubleClick", EventArgs.Empty);
+                    App.Pump(500);
+                    Assert.True(f.Visible);
+                    Assert.Equal(FormWindowState.Normal, f.WindowState);
+
+                    // Exit closes the program
+                    bool closed = false;
+                    f.FormClosed += (s, e) => closed = true;
+                    Assert.Equal("Exit", menu[1].Text);
+                    menu[1].PerformClick();
+                    App.Pump(200);
+                    Assert.True(closed);
+                    Assert.True(f.IsDisposed);
+                    Assert.False(tray.Visible);
+                });
+            }
+            finally { wm.Kill(); wm.WaitForExit(5000); wm.Dispose(); }
         }
 
         [Fact]
