@@ -111,7 +111,7 @@ namespace LORVOTIA {
         }
 
         static int Call(AiProvider p, string url, string body, string[] head, out string text) {
-            try { return Web.Call(url, body, head, 100000, out text); }
+            try { return Web.Call(Web.Url(url), body, head, 100000, out text); }
             catch (WebException ex) {
                 throw new Exception("Could not reach " + p.Short + ": " + ex.Message + (p.Kind == "ollama" ? " Is Ollama running on this PC?" : " Check your internet connection."));
             }
@@ -132,21 +132,22 @@ namespace LORVOTIA {
         }
     }
 
-    // The way out to the AI services and the licence server. LORVOTIA_HOST (e.g.
-    // "http://127.0.0.1:8765") replaces the scheme, host and port of every address, so runs and
-    // tests reach the stand-in on this machine; unset, the real addresses stand.
+    // The way out to the AI services and the licence server. Only the AI services' addresses go
+    // through Url (in Ai's Call): LORVOTIA_HOST (e.g. "http://127.0.0.1:8765") replaces their
+    // scheme, host and port, so runs and tests reach the stand-in on this machine; unset, the real
+    // addresses stand. The licence server is always called as written.
     static class Web {
         public static string Url(string url) {
             string h = Environment.GetEnvironmentVariable("LORVOTIA_HOST");
             return string.IsNullOrEmpty(h) ? url : h.TrimEnd('/') + new Uri(url).PathAndQuery;
         }
 
-        // GET without a body, else POST of UTF-8 JSON; head holds name, value pairs. Returns the
-        // status code with the answer's body in text. A service that can't be reached throws
-        // WebException.
+        // Calls url as given: GET without a body, else POST of UTF-8 JSON; head holds name, value
+        // pairs. Returns the status code with the answer's body in text. A service that can't be
+        // reached throws WebException.
         public static int Call(string url, string body, string[] head, int timeout, out string text) {
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-            var rq = (HttpWebRequest)WebRequest.Create(Url(url));
+            var rq = (HttpWebRequest)WebRequest.Create(url);
             rq.Method = body == null ? "GET" : "POST"; rq.Timeout = timeout; rq.ReadWriteTimeout = timeout;
             for (int i = 0; i + 1 < head.Length; i += 2) rq.Headers[head[i]] = head[i + 1];
             if (body != null) {

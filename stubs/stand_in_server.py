@@ -1,19 +1,18 @@
 #!/usr/bin/env python3
-"""Stand-in for the AI providers' web services and the vendor's licence server, for runs and
-tests on this machine. It is not any of those services.
+"""Stand-in for the AI providers' web services, for runs and tests on this machine. It is not any
+of those services.
 
     python3 stubs/stand_in_server.py [port]      (port 0 or none: any free port)
 
 Serves on 127.0.0.1 and prints "READY <port>" once it listens. Point the journal at it with
-LORVOTIA_HOST=http://127.0.0.1:<port>: that replaces the scheme, host and port of every address
-the journal uses, so the paths below are the real services' paths.
+LORVOTIA_HOST=http://127.0.0.1:<port>: that replaces the scheme, host and port of the AI
+services' addresses (never the licence server's), so the paths below are the services' paths.
 
   Groq        POST /openai/v1/chat/completions   GET /openai/v1/models   (Bearer key)
   OpenRouter  POST /api/v1/chat/completions      GET /api/v1/models      (Bearer key)
   Claude      POST /v1/messages                  GET /v1/models          (x-api-key, anthropic-version)
   Gemini      POST /v1beta/models/<m>:generateContent?key=   GET /v1beta/models?key=
   Ollama      POST /api/chat (stream false)      GET /api/tags           (no key)
-  GALBENO relay /api/ai/v1/...  and licence server /api/licence: always refused (403).
 
 A missing key gets the provider's kind of refusal, a model not in the list its kind of "model
 not found", and an answer is written from the request: the question and the figures read from
@@ -93,10 +92,6 @@ class Handler(BaseHTTPRequestHandler):
         data = self.body() if method == "POST" else {}
         if data is None:
             return self.send(400, {"error": {"message": "The request body is not valid JSON."}})
-        if path.startswith("/api/licence"):
-            return self.send(403, {"valid": False, "message": "Licence key not recognised."})
-        if path.startswith("/api/ai/"):
-            return self.send(403, {"error": {"message": "Licence not recognised: the GALBENO AI Coach is not available."}})
         for base, who in OPENAI.items():
             if path.startswith(base + "/"):
                 return self.openai(who, method, path[len(base):], data)

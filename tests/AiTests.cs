@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using LORVOTIA;
 using Xunit;
 
@@ -119,20 +120,43 @@ namespace LORVOTIA.Tests
         }
     }
 
-    public class LicenceTests
+    public class HelpTests
     {
         [Fact]
-        public void ActivationRefusedByTheServerLeavesNoLicence()
+        public void TheHelpPageShowsTheGuideAndTheLicenceIsRefusedWithoutTheVendorsServer()
         {
+            // The stand-in runs and LORVOTIA_HOST points at it: the licence server is still called as written.
             using (new StandIn())
             {
-                string answer;
-                Assert.False(Licence.Activate("ABCD-1234-EFGH-5678", out answer));
-                Assert.Contains("not recognised", answer);
-                Assert.False(Licence.Valid);
-                Assert.StartsWith("Not activated: ", Licence.Status);
-                Assert.Contains("not recognised", Licence.Status);
-                Assert.False(File.Exists(Path.Combine(Paths.Data, "licence.txt")));
+                App.Fresh("help");
+                using (var f = App.Open(200))
+                {
+                    f.Show("help");
+                    var page = App.Field<Dictionary<string, Panel>>(f, "pages")["help"];
+                    var cards = page.Controls.OfType<CardPanel>().ToList();
+                    Assert.Equal(HelpText.Sections.Select(x => x[0] + "|" + x[1]), cards.Select(c => c.Title + "|" + c.Controls[0].Text));
+
+                    App.Click(page, "ERROR LOG");
+                    Assert.EndsWith("No errors logged.", App.Toast(f));
+
+                    var said = new List<string>();
+                    App.Answer(DialogResult.Cancel, d =>
+                    {
+                        Func<string> answer = () => App.All(d).OfType<Label>().Last().Text;
+                        App.Click(d, "ACTIVATE");
+                        said.Add(answer());
+                        App.Find<TextBox>(d).Text = "ABCD-1234-EFGH-5678";
+                        App.Click(d, "ACTIVATE");
+                        said.Add(answer());
+                        said.Add(App.All(d).OfType<Label>().First().Text);
+                    });
+                    App.Click(page, "LICENCE");
+                    Assert.Equal("Type or paste your licence key first.", said[0]);
+                    Assert.StartsWith("Not activated: could not reach the licence server (", said[1]);
+                    Assert.Equal(said[1], said[2]);
+                    Assert.False(Licence.Valid);
+                    Assert.False(File.Exists(Path.Combine(Paths.Data, "licence.txt")));
+                }
             }
         }
     }
