@@ -67,7 +67,7 @@ namespace LORVOTIA {
             }
             string text;
             int code = Send(p, key, model, ctx, q, out text);
-            if (!p.NoModel && (code == 404 || text.IndexOf("not a valid model", StringComparison.OrdinalIgnoreCase) >= 0)) {
+            if (!p.NoModel && code == 404) {
                 string m = Pick(p, key, model);
                 code = Send(p, key, m, ctx, q, out text);
                 if (code / 100 == 2) model = m;

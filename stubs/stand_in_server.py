@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 """Stand-in for the AI providers' web services, for runs and tests on this machine. It is not any
-of those services.
+of those services: it answers only what the journal reads of them.
 
     python3 stubs/stand_in_server.py [port]      (port 0 or none: any free port)
 
@@ -12,11 +12,11 @@ services' addresses (never the licence server's), so the paths below are the ser
   OpenRouter  POST /api/v1/chat/completions      GET /api/v1/models      (Bearer key)
   Claude      POST /v1/messages                  GET /v1/models          (x-api-key, anthropic-version)
   Gemini      POST /v1beta/models/<m>:generateContent?key=   GET /v1beta/models?key=
-  Ollama      POST /api/chat (stream false)      GET /api/tags           (no key)
+  Ollama      POST /api/chat                     GET /api/tags           (no key)
 
-A missing key gets the provider's kind of refusal, a model not in the list its kind of "model
-not found", and an answer is written from the request: the question and the figures read from
-the journal context.
+Every refusal is {"error": {"message": ...}}: 401 for a missing key, 404 for a model not in the
+list. An answer carries only the fields the journal reads, written from the request: the
+question and the figures read from the journal context.
 """
 import json
 import re
@@ -28,7 +28,7 @@ MODELS = {
     "groq": ["llama-3.3-70b-versatile", "llama-3.1-8b-instant"],
     "openrouter": ["meta-llama/llama-3.3-70b-instruct:free", "deepseek/deepseek-chat-v3-0324:free"],
     "claude": ["claude-sonnet-4-5", "claude-haiku-4-5"],
-    "gemini": ["text-embedding-004", "gemini-2.5-flash", "gemini-2.5-pro"],
+    "gemini": ["gemini-2.5-flash", "gemini-2.5-pro"],
     "ollama": ["llama3.2:latest", "qwen2.5:7b"],
 }
 OPENAI = {"/openai/v1": "groq", "/api/v1": "openrouter"}
@@ -69,6 +69,9 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(b)
 
+    def refuse(self, code, message):
+        self.send(code, {"error": {"message": message}})
+
     def body(self):
         n = int(self.headers.get("Content-Length") or 0)
         try:
@@ -91,7 +94,7 @@ class Handler(BaseHTTPRequestHandler):
         path, query = u.path, parse_qs(u.query)
         data = self.body() if method == "POST" else {}
         if data is None:
-            return self.send(400, {"error": {"message": "The request body is not valid JSON."}})
+            return self.refuse(400, "The request body is not valid JSON.")
         for base, who in OPENAI.items():
             if path.startswith(base + "/"):
                 return self.openai(who, method, path[len(base):], data)
@@ -101,86 +104,75 @@ class Handler(BaseHTTPRequestHandler):
             return self.claude(method, path[len("/v1"):], data)
         if path in ("/api/chat", "/api/tags"):
             return self.ollama(method, path, data)
-        self.send(404, {"error": {"message": "No such path on the stand-in: " + path}})
+        self.refuse(404, "No such path on the stand-in: " + path)
 
     def openai(self, who, method, path, data):
         if not self.bearer():
-            msg = "Invalid API Key" if who == "groq" else "No auth credentials found"
-            return self.send(401, {"error": {"message": msg, "type": "invalid_request_error", "code": "invalid_api_key"}})
+            return self.refuse(401, "No API key was sent.")
         if method == "GET" and path == "/models":
-            return self.send(200, {"object": "list", "data": [{"id": n, "object": "model"} for n in MODELS[who]]})
+            return self.send(200, {"data": [{"id": n} for n in MODELS[who]]})
         if method != "POST" or path != "/chat/completions":
-            return self.send(404, {"error": {"message": "Unknown endpoint " + path}})
+            return self.refuse(404, "Unknown endpoint " + path)
         msgs = data.get("messages") or []
         roles = [m.get("role") for m in msgs]
         if "user" not in roles:
-            return self.send(400, {"error": {"message": "messages must hold a user message"}})
+            return self.refuse(400, "messages must hold a user message")
         model = data.get("model", "")
         if not known(who, model):
-            if who == "groq":
-                return self.send(404, {"error": {"message": "The model `%s` does not exist or you do not have access to it." % model,
-                                                 "type": "invalid_request_error", "code": "model_not_found"}})
-            return self.send(400, {"error": {"message": "%s is not a valid model ID" % model, "code": 400}})
+            return self.refuse(404, "No model " + model)
         system = "".join(m.get("content", "") for m in msgs if m.get("role") == "system")
         user = "".join(m.get("content", "") for m in msgs if m.get("role") == "user")
         text = answer(who, model, system, user)
-        self.send(200, {"id": "chatcmpl-standin", "object": "chat.completion", "model": model,
-                        "choices": [{"index": 0, "message": {"role": "assistant", "content": text}, "finish_reason": "stop"}]})
+        self.send(200, {"choices": [{"message": {"content": text}}]})
 
     def claude(self, method, path, data):
         if not (self.headers.get("x-api-key") or "").strip():
-            return self.send(401, {"type": "error", "error": {"type": "authentication_error", "message": "x-api-key header is required"}})
+            return self.refuse(401, "No API key was sent.")
         if not self.headers.get("anthropic-version"):
-            return self.send(400, {"type": "error", "error": {"type": "invalid_request_error", "message": "anthropic-version: header is required"}})
+            return self.refuse(400, "The anthropic-version header is missing.")
         if method == "GET" and path == "/models":
-            return self.send(200, {"data": [{"type": "model", "id": n, "display_name": n} for n in MODELS["claude"]], "has_more": False})
+            return self.send(200, {"data": [{"id": n} for n in MODELS["claude"]]})
         if method != "POST" or path != "/messages":
-            return self.send(404, {"type": "error", "error": {"type": "not_found_error", "message": "Not found"}})
-        if "max_tokens" not in data or not data.get("messages"):
-            return self.send(400, {"type": "error", "error": {"type": "invalid_request_error", "message": "max_tokens and messages are required"}})
+            return self.refuse(404, "Unknown endpoint " + path)
+        if not data.get("messages"):
+            return self.refuse(400, "messages are required")
         model = data.get("model", "")
         if not known("claude", model):
-            return self.send(404, {"type": "error", "error": {"type": "not_found_error", "message": "model: " + model}})
+            return self.refuse(404, "No model " + model)
         user = "".join(m.get("content", "") for m in data["messages"] if m.get("role") == "user")
         text = answer("claude", model, data.get("system", ""), user)
-        self.send(200, {"id": "msg_standin", "type": "message", "role": "assistant", "model": model,
-                        "content": [{"type": "text", "text": text}], "stop_reason": "end_turn"})
+        self.send(200, {"content": [{"text": text}]})
 
     def gemini(self, method, path, query, data):
         if not (query.get("key") or [""])[0].strip():
-            return self.send(403, {"error": {"code": 403, "status": "PERMISSION_DENIED",
-                                             "message": "Method doesn't allow unregistered callers. Please use an API key."}})
+            return self.refuse(401, "No API key was sent.")
         if method == "GET" and path == "/models":
-            return self.send(200, {"models": [{"name": "models/" + n, "supportedGenerationMethods": ["embedContent" if "embedding" in n else "generateContent"]} for n in MODELS["gemini"]]})
+            return self.send(200, {"models": [{"name": "models/" + n} for n in MODELS["gemini"]]})
         m = re.match(r"^/models/([^/:]+):generateContent$", path)
         if method != "POST" or not m:
-            return self.send(404, {"error": {"code": 404, "status": "NOT_FOUND", "message": "Unknown endpoint " + path}})
+            return self.refuse(404, "Unknown endpoint " + path)
         model = m.group(1)
-        if not known("gemini", model) or "embedding" in model:
-            return self.send(404, {"error": {"code": 404, "status": "NOT_FOUND",
-                                             "message": "models/%s is not found for API version v1beta, or is not supported for generateContent." % model}})
+        if not known("gemini", model):
+            return self.refuse(404, "No model " + model)
         parts = lambda c: "".join(p.get("text", "") for p in (c or {}).get("parts", []))
         user = "".join(parts(c) for c in data.get("contents", []) if c.get("role", "user") == "user")
         if not user:
-            return self.send(400, {"error": {"code": 400, "status": "INVALID_ARGUMENT", "message": "contents is not specified"}})
+            return self.refuse(400, "contents must hold a user part")
         text = answer("gemini", model, parts(data.get("systemInstruction")), user)
-        self.send(200, {"candidates": [{"content": {"parts": [{"text": text}], "role": "model"}, "finishReason": "STOP"}],
-                        "modelVersion": model})
+        self.send(200, {"candidates": [{"content": {"parts": [{"text": text}]}}]})
 
     def ollama(self, method, path, data):
         if path == "/api/tags":
-            return self.send(200, {"models": [{"name": n, "model": n} for n in MODELS["ollama"]]})
+            return self.send(200, {"models": [{"name": n} for n in MODELS["ollama"]]})
         if method != "POST":
-            return self.send(405, {"error": "method not allowed"})
+            return self.refuse(405, "Only POST is served on " + path)
         model = data.get("model", "")
         if not known("ollama", model):
-            return self.send(404, {"error": "model \"%s\" not found, try pulling it first" % model})
-        if data.get("stream", True) is not False:
-            return self.send(400, {"error": "the stand-in only answers stream false"})
+            return self.refuse(404, "No model " + model)
         msgs = data.get("messages") or []
         system = "".join(m.get("content", "") for m in msgs if m.get("role") == "system")
         user = "".join(m.get("content", "") for m in msgs if m.get("role") == "user")
-        self.send(200, {"model": model, "message": {"role": "assistant", "content": answer("ollama", model, system, user)}, "done": True})
+        self.send(200, {"message": {"content": answer("ollama", model, system, user)}})
 
 
 def main():

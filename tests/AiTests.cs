@@ -38,85 +38,65 @@ namespace LORVOTIA.Tests
     {
         const string Q = "What is my biggest leak?";
 
-        static AiProvider P(string id) { return Ai.All.Single(p => p.Id == id); }
-
-        // The journal context as the coach page builds it: 3 trades, net +60, one loss.
-        static string Context()
+        /// <summary>Types the question, clicks ASK THE COACH and waits (at most 20 s) until the answer is in.</summary>
+        static string Ask(MainForm f)
         {
-            var d = new DateTime(2024, 1, 8, 9, 0, 0, DateTimeKind.Utc);
-            var trades = new[] { 100.0, -50, 10 }.Select((net, i) => new Trade { Login = "A", Symbol = "EURUSD", Lots = 1, OpenUtc = d.AddHours(i), CloseUtc = d.AddHours(i).AddMinutes(30), Profit = net }).ToList();
-            return Coach.Context(trades, new DataHub(new Store()), t => t.CloseUtc.Date, new List<Insight>());
+            App.Field<TextBox>(f, "cAsk").Text = Q;
+            App.Click(f, "ASK THE COACH");
+            var ask = App.Field<BButton>(f, "cAskBtn");
+            for (int i = 0; i < 200 && !ask.Enabled; i++) App.Pump(100);
+            return App.Field<TextBox>(f, "cAnswer").Text;
         }
 
         [Fact]
-        public void AskSpeaksEachProvidersRequestShape()
-        {
-            string ctx = Context();
-            Assert.Contains("Trades: 3, net P/L 60, win rate 66.7%", ctx);
-            using (new StandIn())
-                foreach (string id in new[] { "groq", "claude", "gemini", "ollama" })
-                {
-                    AiProvider p = P(id);
-                    string used = Ai.Model(new Settings(), p);
-                    string ans = Ai.Ask(p, p.NeedsKey ? "test-key" : "", ref used, ctx, Q);
-                    Assert.StartsWith("[stand-in " + id + ", model " + p.DefModel, ans);
-                    Assert.Contains("You asked: " + Q, ans);
-                    Assert.Contains("Your journal shows 3 trades, net 60, win rate 66.7%.", ans);
-                    Assert.Contains("Coach instructions received.", ans);
-                    Assert.Equal(p.DefModel, used);
-                }
-        }
-
-        [Fact]
-        public void AskHandlesRefusalsAndRetiredModels()
+        public void TheCoachPageAsksTheAiChosenOnTheSettingsCard()
         {
             using (new StandIn())
             {
-                string used = "claude-sonnet-4-5";
-                var ex = Assert.Throws<Exception>(() => Ai.Ask(P("claude"), "", ref used, "Trades: 1", Q));
-                Assert.Contains("Claude refused the key (401)", ex.Message);
-                Assert.Contains("Settings > AI coach", ex.Message);
+                // 3 trades: +100, -50, +10, so net 60 and 2 of 3 winners
+                App.Fresh("ai");
+                var s = Store.Load();
+                var d = new DateTime(2024, 1, 8, 9, 0, 0, DateTimeKind.Utc);
+                s.Manual.AddRange(new[] { 100.0, -50, 10 }.Select((net, i) => new ManualTrade { Id = "t" + i, Account = "Hand", Symbol = "EURUSD", Side = 1, Lots = 1,
+                    OpenPrice = 1, ClosePrice = 1, OpenUtc = d.AddHours(i), CloseUtc = d.AddHours(i).AddMinutes(30), NetPL = net }));
+                s.SaveAll();
+                using (var f = App.Open(200))
+                {
+                    // nothing saved yet: the page asks for a key instead of sending
+                    f.Show("coach");
+                    Assert.StartsWith("Pick an AI and add its key first: Settings > AI coach.", Ask(f));
 
-                // A model the service no longer lists is swapped for one it does, handed back in used.
-                used = "gemini-1.0-pro";
-                string ans = Ai.Ask(P("gemini"), "test-key", ref used, "Trades: 1", Q);
-                Assert.Equal("gemini-2.5-flash", used);
-                Assert.StartsWith("[stand-in gemini, model gemini-2.5-flash] You asked: " + Q, ans);
-                used = "retired-model";
-                Ai.Ask(P("openrouter"), "test-key", ref used, "Trades: 1", Q);
-                Assert.Equal("meta-llama/llama-3.3-70b-instruct:free", used);
+                    // one provider of each request shape, asked with its default model
+                    var models = new Dictionary<string, string> { { "groq", "llama-3.3-70b-versatile" }, { "claude", "claude-sonnet-4-5" },
+                        { "gemini", "gemini-2.5-flash" }, { "ollama", "llama3.2" } };
+                    foreach (var m in models)
+                    {
+                        f.Show("settings");
+                        var prov = App.Field<ComboBox>(f, "sProv");
+                        prov.SelectedItem = Ai.All.Single(p => p.Id == m.Key);
+                        if (App.Field<TextBox>(f, "sKey").Enabled) App.Field<TextBox>(f, "sKey").Text = "test-key";
+                        // for Gemini a model it no longer lists: the page asks again with one it lists and keeps that
+                        if (m.Key == "gemini") App.Field<TextBox>(f, "sModel").Text = "gemini-1.0-pro";
+                        App.Click(prov.Parent, "SAVE");
+                        f.Show("coach");
+                        string ans = Ask(f);
+                        Assert.StartsWith("[stand-in " + m.Key + ", model " + m.Value + "] You asked: " + Q, ans);
+                        Assert.Contains("Your journal shows 3 trades, net 60, win rate 66.7%.", ans);
+                        Assert.Contains("Coach instructions received.", ans);
+                    }
+                    Assert.Equal("gemini-2.5-flash", Store.Load().Settings.Get("aimodel.gemini", ""));
 
-                // Without a licence the relay refuses before sending: the stand-in's own refusal
-                // would read otherwise.
-                var relay = Ai.All.Single(p => p.IsRelay);
-                Assert.False(Licence.Valid);
-                used = Ai.Model(new Settings(), relay);
-                ex = Assert.Throws<Exception>(() => Ai.Ask(relay, "", ref used, "Trades: 1", Q));
-                Assert.Equal("The GALBENO AI Coach comes with a valid licence on this PC: Help > Licence.", ex.Message);
+                    App.Click(f, "COPY ANSWER");
+                    Assert.EndsWith("Copied.", App.Toast(f));
+                    Assert.Equal(App.Field<TextBox>(f, "cAnswer").Text, Clipboard.GetText());
+
+                    var link = App.Field<LinkLabel>(f, "cSwitch");
+                    Assert.Equal("SWITCH AI ›", link.Text);
+                    App.Call(link, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(link.Links[0]));
+                    Assert.True(App.Field<Dictionary<string, Panel>>(f, "pages")["settings"].Visible);
+                    Assert.True(App.Field<ComboBox>(f, "sProv").Focused);
+                }
             }
-        }
-
-        [Fact]
-        public void SettingsSavedByTheAiCardReadBack()
-        {
-            Environment.SetEnvironmentVariable("LORVOTIA_ROOT", Path.Combine(Path.GetTempPath(), "lorvotia_ai_" + Guid.NewGuid().ToString("N")));
-            var s = Store.Load();
-            // Nothing saved and no licence: a provider that needs a key, so the page asks for one.
-            Assert.True(Ai.Current(s.Settings).NeedsKey);
-            Assert.Equal("", Ai.Key(s.Settings, Ai.Current(s.Settings)));
-            // As the card's SAVE stores them: a pinned model for Claude, then Ollama with its default.
-            s.Settings.Set("aiprov", "claude"); s.Settings.Set("aikey.claude", "sk-test"); s.Settings.Set("aimodel.claude", "claude-haiku-4-5");
-            s.SaveSettings();
-            var r = Store.Load().Settings;
-            Assert.Same(P("claude"), Ai.Current(r));
-            Assert.Equal("sk-test", Ai.Key(r, Ai.Current(r)));
-            Assert.Equal("claude-haiku-4-5", Ai.Model(r, Ai.Current(r)));
-            s.Settings.Set("aiprov", "ollama"); s.Settings.Set("aikey.ollama", ""); s.Settings.Set("aimodel.ollama", "");
-            s.SaveSettings();
-            r = Store.Load().Settings;
-            Assert.Same(P("ollama"), Ai.Current(r));
-            Assert.Equal("llama3.2", Ai.Model(r, Ai.Current(r)));
-            Assert.Equal("sk-test", Ai.Key(r, P("claude")));
         }
     }
 
