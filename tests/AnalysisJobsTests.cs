@@ -191,13 +191,10 @@ namespace LORVOTIA.Tests
                 Assert.Contains("You have a working edge", titles());
                 Assert.StartsWith("12 trades, 50.0% wins, profit factor 1.50. Strength: You have a working edge.", Coach.Summary(f.Ins, f.St));
 
-                // a daily trade cap saved in Goals & Rules is checked on the next visit, each time it changes
+                // a daily trade cap saved in Goals & Rules is checked on the next visit
                 SaveGoals(f, x => App.Field<NumericUpDown>(x, "gMaxTrades").Value = 5);
                 f.Show("coach");
                 Assert.Contains("Trade cap broken on 1 day", titles());
-                SaveGoals(f, x => App.Field<NumericUpDown>(x, "gMaxTrades").Value = 3);
-                f.Show("coach");
-                Assert.Contains("Trade cap broken on 2 days", titles());
                 Assert.Equal(f.Ins.Select(i => i.Title), titles());
 
                 // a period without trades

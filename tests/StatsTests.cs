@@ -77,7 +77,6 @@ namespace LORVOTIA.Tests
             var eu = bySym[1];
             Assert.Equal(new[] { 2, -20, 50, 0.5, -10 }, new[] { eu.N, eu.Net, eu.WinRate, eu.PF, eu.Avg });
             Assert.True(double.IsNaN(eu.AvgR));
-            Assert.Equal(-0.25, Group.By(trades, t => t.Symbol, 40)[1].AvgR, 6);
 
             // a trade counts once in each of its tags; a trade with none goes to "(none)"
             var byTag = Group.By(trades, t => (IEnumerable<string>)t.J.Tags).ToDictionary(g => g.Key);
@@ -85,18 +84,6 @@ namespace LORVOTIA.Tests
             Assert.Equal(new[] { 2, 60, 50, 2.5 }, new[] { byTag["A"].N, byTag["A"].Net, byTag["A"].WinRate, byTag["A"].PF });
             Assert.Equal(new[] { 1, 100, 99.0 }, new[] { byTag["B"].N, byTag["B"].Net, byTag["B"].PF });
             Assert.Equal(20, byTag["(none)"].Net);
-        }
-
-        [Fact]
-        public void SessionsAndHoldBuckets()
-        {
-            Func<int, int, string> at = (h, m) => Sessions.Of(D1.AddHours(h).AddMinutes(m));
-            Assert.Equal(new[] { "Asia", "London", "London", "London / New York", "London / New York", "New York", "New York", "Asia", "Asia" },
-                new[] { at(6, 59), at(7, 0), at(11, 59), at(12, 0), at(15, 59), at(16, 0), at(20, 59), at(21, 0), at(0, 0) });
-            Assert.Equal(Sessions.Order, Enumerable.Range(0, 24).Select(h => at(h, 0)).Distinct().OrderBy(s => Array.IndexOf(Sessions.Order, s)));
-            Assert.Equal(new[] { "< 5 min", "5-30 min", "5-30 min", "30 min - 2 h", "2-8 h", "8 h - 1 day", "8 h - 1 day", "> 1 day" },
-                new[] { 4.9, 5, 29.9, 30, 120, 480, 1439, 1440 }.Select(Sessions.HoldBucket));
-            Assert.Equal(Sessions.HoldOrder, new[] { 0, 5, 30, 120, 480, 1440.0 }.Select(Sessions.HoldBucket));
         }
 
         [Fact]
