@@ -52,10 +52,8 @@ namespace LORVOTIA {
     }
 
     // Help > LICENCE: the licence state and the activation of a key.
-    public class LicenceForm : DarkForm
-    {
-        public LicenceForm(bool startup) : base("Licence", 540, 280)
-        {
+    public class LicenceForm : DarkForm {
+        public LicenceForm(bool startup) : base("Licence", 540, 280) {
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
 
@@ -63,8 +61,7 @@ namespace LORVOTIA {
             var state = new Label { Text = Licence.Status, Location = new Point(18, 46), Size = new Size(476, 40), ForeColor = Theme.Text, Font = Theme.Body, UseMnemonic = false };
             var key = MainForm.Box(330, false);
             key.Location = new Point(150, 96);
-            var answer = new Label
-            {
+            var answer = new Label {
                 Text = "Paste the licence key from your purchase e-mail. ACTIVATE checks it with the GALBENO licence server.",
                 Location = new Point(18, 136), Size = new Size(476, 56), ForeColor = Theme.Dim, Font = Theme.Small, UseMnemonic = false
             };
@@ -72,8 +69,7 @@ namespace LORVOTIA {
 
             var act = BButton.Primary("ACTIVATE", 130);
             act.Location = new Point(396, 234);
-            act.Click += delegate
-            {
+            act.Click += delegate {
                 if (key.Text.Trim() == "") { answer.ForeColor = Theme.Red; answer.Text = "Type or paste your licence key first."; key.Focus(); return; }
                 act.Enabled = false;
                 answer.ForeColor = Theme.Dim; answer.Text = "Asking the licence server…"; answer.Update();
