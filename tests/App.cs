@@ -20,6 +20,13 @@ namespace LORVOTIA.Tests
             Directory.CreateDirectory(d);
             Environment.SetEnvironmentVariable("LORVOTIA_ROOT", d);
             Environment.SetEnvironmentVariable("LORVOTIA_UITEST", "1");
+            // Mono's file dialogs open in the folder they last used, kept in ~/.mono/mwf_config. One
+            // that has gone since (an earlier run's temp folder) sends them to ~/Desktop, and where
+            // that is missing too an unanswered message box stops the run. Each test starts them in
+            // an empty folder of its own: closing a dialog that is drawing thumbnails can hang Mono.
+            var config = typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig");
+            if (config != null) config.GetMethod("SetValue", BindingFlags.Static | BindingFlags.Public)
+                .Invoke(null, new object[] { "FileDialog", "LastFolder", Directory.CreateDirectory(Path.Combine(d, "dialogs")).FullName });
             return d;
         }
 

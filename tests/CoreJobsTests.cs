@@ -176,9 +176,9 @@ namespace LORVOTIA.Tests
                     f.S.Settings.Set("welcomed", "1");
                     f.Show();
                     App.Pump(500);
-                    started.Set();
                 }
                 catch (ThreadAbortException) { Thread.ResetAbort(); }
+                finally { started.Set(); }
                 Assert.False(hung, "the window never finished its first paint");
                 Assert.Equal(7, App.Field<DataGridView>(f, "dRecentGrid").Rows.Count);
                 Assert.True(sidePainted && headerPainted);
