@@ -54,6 +54,7 @@ namespace LORVOTIA
                     g.DrawEllipse(pp, mx + 16, Height - 24, 8, 8);
                 }
                 g.Clip = oc;
+                oc.Dispose();
                 using (Pen edge = new Pen(Color.FromArgb(110, 212, 175, 55))) g.DrawPath(edge, gp);
             }
 

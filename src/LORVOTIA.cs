@@ -199,8 +199,8 @@ namespace LORVOTIA
 
             card.Controls.Add(L("Stop loss", 18, y + 3));
             sl = Num(220, y, m.SL, card);
-            card.Controls.Add(L("Take profit", 360, y + 3)); closeOnly.Add((Label)card.Controls[card.Controls.Count - 1]);
-            tp = Num(460, y, m.TP, card); closeOnly.Add(tp);
+            card.Controls.Add(L("Take profit", 360, y + 3));
+            tp = Num(460, y, m.TP, card);
             y += 42;
 
             card.Controls.Add(L("Net profit or loss", 18, y + 3)); closeOnly.Add((Label)card.Controls[card.Controls.Count - 1]);

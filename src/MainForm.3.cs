@@ -55,7 +55,7 @@ namespace LORVOTIA
                 // of each login has no predecessor and lands in no list.
                 for (int i = 1; i < seq.Count; i++)
                 {
-                    (seq[i - 1].Net < 0 ? afterLoss : after).Add(seq[i]);
+                    if (seq[i - 1].Net != 0) (seq[i - 1].Net < 0 ? afterLoss : after).Add(seq[i]);
 
                     // A revenge trade is one that opens within 15 minutes after a losing trade
                     // closes. The second check drops trades that opened before that close: their
@@ -98,11 +98,11 @@ namespace LORVOTIA
 
             // lots buckets
 
-            var lots = Group.By(t, x =>
+            var lots = Group.By(t.OrderBy(x => x.Lots), x =>
 
                 x.Lots <= .05 ? "≤ 0.05" : x.Lots <= .2 ? "0.06-0.20" : x.Lots <= .5 ? "0.21-0.50" : x.Lots <= 1 ? "0.51-1.00" : x.Lots <= 3 ? "1.01-3.00" : "> 3", risk);
 
-            Add(GroupTable("By lot size", lots.OrderBy(g => g.Key).ToList(), true, 240), .5);
+            Add(GroupTable("By lot size", lots, true, 240), .5);
 
             // stop loss
 

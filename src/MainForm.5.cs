@@ -183,10 +183,10 @@ namespace LORVOTIA
 
             DiaryEntry de;
             S.Diary.TryGetValue(d, out de);
-            // Net P/L counts only trades from visible logins, but the flag below counts trades
-            // from any login, so a day whose only trades are hidden shows a P/L of zero.
+            // Net P/L and the flag below count only trades from visible logins, so a day whose
+            // only trades are hidden shows no P/L, as in the day view.
             double pnl = H.All.Where(t => t.Closed && !H.Hidden(t.Login) && DayOf(t) == d).Sum(t => t.Net);
-            bool had = H.All.Any(t => t.Closed && DayOf(t) == d);
+            bool had = H.All.Any(t => t.Closed && !H.Hidden(t.Login) && DayOf(t) == d);
 
             using (var b = new SolidBrush(d == DateTime.Today ? Theme.Gold : Theme.Text))
                 gg.DrawString(d.ToString("ddd dd MMM yyyy", Util.Inv), Theme.F(9.5f, FontStyle.Bold), b, e.Bounds.X + 10, e.Bounds.Y + 5);

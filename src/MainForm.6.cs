@@ -127,7 +127,7 @@ public partial class MainForm {
         // Live account data is used only when a positive balance was received; otherwise the
         // balance comes from history.
         st.Balance = live ? info.Balance : H.BalanceAt(login, DateTime.UtcNow.AddMinutes(1));
-        st.Equity = live ? info.Equity : st.Balance + closed.Where(t => t.IsOpen).Sum(t => t.Net);
+        st.Equity = live ? info.Equity : st.Balance + H.All.Where(t => t.Login == login && t.IsOpen).Sum(t => t.Net);
         // The day boundary is either local midnight or the start of the current display day for
         // this account.
         DateTime dayStart = S.Settings.LocalTime ? DateTime.Today.ToUniversalTime() : H.FromDisp(H.Disp(DateTime.UtcNow, login).Date, login);

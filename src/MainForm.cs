@@ -463,7 +463,7 @@ namespace LORVOTIA
         }
         private void SaveExtraFolders()
         {
-            try { File.WriteAllLines(ExtraFile, TerminalScanner.ExtraFolders.ToArray()); } catch { }
+            try { File.WriteAllLines(ExtraFile, TerminalScanner.ExtraFolders.ToArray()); } catch (Exception e) { Toast("Could not save the terminal folders: " + e.Message, true); }
         }
     }
 }

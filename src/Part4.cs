@@ -199,7 +199,7 @@ public static class TerminalScanner {
                     // Processes whose module path cannot be read, such as elevated ones, are left
                     // out and their terminal shows as not running.
                     running.Add(p.MainModule.FileName);
-                } catch { }
+                } catch { } finally { p.Dispose(); }
             }
         }
         foreach (var t in list) {

@@ -76,9 +76,9 @@ namespace LORVOTIA
                     // Profit is price change times side times point value times lots, so a full
                     // -1R loss costs about a.Risk (1.5x twice for revenge trades).
                     double profit = Math.Round((exit - entry) * side * pt * lots, 2);
-                    // Six-letter symbols and gold pay 7 per lot, index and crypto symbols 1.5 per
-                    // lot; the sign is negative because it is a cost.
-                    double comm = -Math.Round(lots * (sym == "XAUUSD" || sym.Length == 6 ? 7.0 : 1.5), 2);
+                    // Gold and the currency pairs (the symbols with a contract value) pay 7 per lot,
+                    // index and crypto symbols 1.5 per lot; the sign is negative because it is a cost.
+                    double comm = -Math.Round(lots * (PointValueGuess(sym) > 1 ? 7.0 : 1.5), 2);
                     double mfe = win ? Math.Abs(move) * (1 + r.NextDouble() * 0.6) : dist * r.NextDouble() * 1.3;
                     double mae = win ? dist * r.NextDouble() * 0.8 : Math.Abs(move) * (1 + r.NextDouble() * 0.1);
                     var tr = new Trade{ Id = (tk++).ToString(), Login = a.Login, Key = "T:" + a.Login + ":" + (tk - 1), Source = a.Platform, Symbol = sym,
@@ -244,7 +244,7 @@ namespace LORVOTIA
                 File.WriteAllText(Path.Combine(Paths.Common, "open_" + a.Login + ".txt"), open.ToString());
 
                 var info = new AcctInfo { Login = a.Login, Platform = a.Platform, Server = a.Server, Company = a.Company, Name = "Sample Trader",
-                    Currency = a.Ccy, Balance = Math.Round(balance, 2), Equity = Math.Round(balance + floating, 2), Margin = 420, FreeMargin = balance - 420, Leverage = 500,
+                    Currency = a.Ccy, Balance = Math.Round(balance, 2), Equity = Math.Round(balance + floating, 2), Margin = 420, FreeMargin = balance + floating - 420, Leverage = 500,
                     Demo = a.Demo, DataPath = Path.Combine(Paths.MQRoot, "FAKE" + a.Login), EaVer = "1.00", Heartbeat = online && seed != 3 ? Util.LocalUnix() : 0,
                     Offset = offset, OpenCount = open.ToString().Count(c => c == '\n'), Floating = floating, Trades = trades.Count };
                 File.WriteAllText(Path.Combine(Paths.Common, "acct_" + a.Login + ".txt"), info.ToLine());

@@ -298,7 +298,7 @@ public class TradeForm : DarkForm {
 
   // ============ screenshots ============
   void FillShots() {
-    foreach (Control c in shots.Controls.Cast<Control>().ToList()) { shots.Controls.Remove(c); c.Dispose(); }
+    foreach (Control c in shots.Controls.Cast<Control>().ToList()) { shots.Controls.Remove(c); (c as PictureBox)?.Image?.Dispose(); c.Dispose(); }
     foreach (string name in j.Shots) {
       string path = Path.Combine(Paths.Shots, name);
       if (!File.Exists(path)) continue;
@@ -382,6 +382,8 @@ public class TradeForm : DarkForm {
     // The file is deleted immediately, not on Save, so cancelling later does not bring it back.
     j.Shots.Remove(selShot);
     try { File.Delete(Path.Combine(Paths.Shots, selShot)); } catch { }
+    // The EA's own picture goes too, so reopening the trade does not attach it again.
+    foreach (string src in f.H.AutoShots(t)) if ("auto_" + Path.GetFileName(src) == selShot) try { File.Delete(src); } catch { }
     selShot = ""; dirty = true; FillShots();
   }
 

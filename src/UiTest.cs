@@ -223,8 +223,7 @@ namespace LORVOTIA
 
             // ---- Analytics: every chart in each tab
             var tabs = Find<Tabs>(f).First();
-            // Only the first five analytics tabs are captured here, against six in Run.
-            for (int tc = 0; tc < 5; tc++)
+            for (int tc = 0; tc < 6; tc++)
             {
                 go("analytics");
                 tabs.Index = tc;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -167,6 +168,22 @@ namespace LORVOTIA.Tests
                 Assert.True(Store.Load().Accounts["Hand"].Hidden);
                 Assert.Equal(new[] { "Other" }, App.All(f).OfType<MainForm.AccountTile>().Select(t => t.Login));
                 Assert.DoesNotContain("Main", App.Field<ComboBox>(f, "fAcct").Items.Cast<object>().Select(i => i.ToString()));
+            }
+        }
+
+        [Fact]
+        public void WithoutALiveBalanceTheEquityCountsTheOpenPosition()
+        {
+            App.Fresh("equity");
+            Paths.Ensure();
+            Sample.WriteFakeTerminals(DateTime.UtcNow, true);
+            string login = Sample.Accounts[0].Login;
+            // the terminal's trades and its open position (+86.40) are there, its account file is not yet
+            File.Delete(Path.Combine(Paths.Common, "acct_" + login + ".txt"));
+            using (var f = App.Open(1500))
+            {
+                var ps = f.Prop(login);
+                Assert.Equal(ps.Balance + 86.40, ps.Equity, 2);
             }
         }
 

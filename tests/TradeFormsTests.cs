@@ -84,6 +84,32 @@ namespace LORVOTIA.Tests
         }
 
         [Fact]
+        public void ARemovedEaScreenshotIsNotAttachedAgain()
+        {
+            using (var f = WithTerminals("autoshot"))
+            {
+                var t = f.H.All.First(x => x.Closed && x.Manual == null);
+                var a = f.H.Accts[t.Login];
+                string dir = Path.Combine(a.DataPath, a.Platform == "MT4" ? "MQL4" : "MQL5", "Files", "BHJournal", "shots");
+                Directory.CreateDirectory(dir);
+                using (var b = new Bitmap(64, 40)) b.Save(Path.Combine(dir, t.Login + "_" + t.Id + "_close.png"), ImageFormat.Png);
+                var shown = new List<int>();
+                Func<Form, FlowLayoutPanel> strip = d => F<FlowLayoutPanel>(d, "shots");
+                App.Answer(DialogResult.Cancel, d =>
+                {
+                    shown.Add(strip(d).Controls.OfType<PictureBox>().Count());
+                    App.Click(strip(d).Controls[0]);
+                    App.Click(d, "REMOVE");
+                    App.Click(d, "SAVE");
+                });
+                DoubleClickTrade(f, t.Key);
+                App.Answer(DialogResult.Cancel, d => shown.Add(strip(d).Controls.OfType<PictureBox>().Count()));
+                DoubleClickTrade(f, t.Key);
+                Assert.Equal(new[] { 1, 0 }, shown);
+            }
+        }
+
+        [Fact]
         public void AManualTradeIsCheckedAddedEditedLinkedAndDeleted()
         {
             using (var f = WithTerminals("manual"))
@@ -181,9 +207,11 @@ namespace LORVOTIA.Tests
                 string login = Sample.Accounts[0].Login;
                 var now = DateTime.UtcNow;
                 var at = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0, DateTimeKind.Utc).AddHours(1);
+                var tpShown = new List<bool>();
                 App.Answer(DialogResult.OK, d =>
                 {
-                    F<ComboBox>(d, "status").SelectedItem = "Planned";
+                    // an open trade and a plan both show their take profit
+                    foreach (var status in new[] { "Open", "Planned" }) { F<ComboBox>(d, "status").SelectedItem = status; tpShown.Add(F<TextBox>(d, "tp").Visible); }
                     Account(d, login); F<ComboBox>(d, "sym").Text = "EURUSD"; F<ComboBox>(d, "side").SelectedIndex = 1;
                     Set(d, "lots", "0.3"); Set(d, "op", "1.0850"); Set(d, "sl", "1.0900");
                     SetTimes(d, "od", "ot", f.H.Disp(at, login));
@@ -191,6 +219,7 @@ namespace LORVOTIA.Tests
                 });
                 App.Click(f, "+  NEW TRADE");
                 var plan = f.S.Manual.Single(m => m.Id != "P1");
+                Assert.Equal(new[] { true, true }, tpShown);
                 Assert.Equal("Planned", plan.Status);
                 Assert.Contains("Plan saved.", App.Toast(f));
 
