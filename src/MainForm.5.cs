@@ -183,10 +183,11 @@ namespace LORVOTIA
 
             DiaryEntry de;
             S.Diary.TryGetValue(d, out de);
-            // Net P/L and the flag below count only trades from visible logins, so a day whose
-            // only trades are hidden shows no P/L, as in the day view.
-            double pnl = H.All.Where(t => t.Closed && !H.Hidden(t.Login) && DayOf(t) == d).Sum(t => t.Net);
-            bool had = H.All.Any(t => t.Closed && !H.Hidden(t.Login) && DayOf(t) == d);
+            // Net P/L and the flag count only trades from visible logins, so a day whose only
+            // trades are hidden shows no P/L, as in the day view.
+            var day = H.All.Where(t => t.Closed && !H.Hidden(t.Login) && DayOf(t) == d).ToList();
+            double pnl = day.Sum(t => t.Net);
+            bool had = day.Count > 0;
 
             using (var b = new SolidBrush(d == DateTime.Today ? Theme.Gold : Theme.Text))
                 gg.DrawString(d.ToString("ddd dd MMM yyyy", Util.Inv), Theme.F(9.5f, FontStyle.Bold), b, e.Bounds.X + 10, e.Bounds.Y + 5);
