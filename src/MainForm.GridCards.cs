@@ -58,7 +58,7 @@ namespace LORVOTIA
                 // Flags are joined with trailing spaces and trimmed, so a cell with only "✓ "
                 // becomes "✓" and a cell with no flags is empty.
                 case 15: e.Value = ((t.Journaled ? "✓ " : "") + (t.J.Shots.Count > 0 || H.AutoShots(t).Any() ? "pic " : "") + (t.LinkedPlan != null ? "plan" : "")).Trim(); break;
-                case 16: e.Value = t.IsSample ? "Sample" : (t.Manual != null ? t.Source : t.Source); break;
+                case 16: e.Value = t.IsSample ? "Sample" : t.Source; break;
             }
         }
 
@@ -198,10 +198,10 @@ namespace LORVOTIA
                 // Only a net loss counts toward the limit; a profitable day gives 0.
                 double lossNow = Math.Max(0, -(pl + cur));
                 Bar(g, 16, y, w, maxL > 0 ? "Daily loss " + Util.Money(lossNow) + " of " + Util.Money(maxL) : "Daily loss limit not set (Goals & Rules)", maxL > 0 ? lossNow / maxL : 0); 
-                int um = f.UnjournaledRecent().Count;
+                int unj = f.UnjournaledRecent().Count;
                 btnJ = new Rectangle(14, Height - 46, (Width - 40) / 2, 32);
                 btnD = new Rectangle(btnJ.Right + 12, Height - 46, (Width - 40) / 2, 32);
-                Btn(g, btnJ, um > 0 ? "JOURNAL NOW (" + um + ")" : "ALL JOURNALED ✓", hot == 0, um > 0);
+                Btn(g, btnJ, unj > 0 ? "JOURNAL NOW (" + unj + ")" : "ALL JOURNALED ✓", hot == 0, unj > 0);
                 Btn(g, btnD, f.S.Diary.ContainsKey(DateTime.Today) ? "TODAY'S DIARY ✓" : "WRITE TODAY'S PLAN", hot == 1, false);
             }
             void Bar(Graphics g, float x, float y, float w, string label, double frac)
@@ -362,14 +362,14 @@ namespace LORVOTIA
             }
         }
 
-        void tu(object s, EventArgs e) { OnTick(); }
+        void TimerTick(object s, EventArgs e) { OnTick(); }
 
         /// <summary>
         /// Startup order matters: terminals are scanned and polled before the history is built and
         /// stats are recomputed, so the first tick sees fresh data. The history present at start
         /// is taken in as seen, so the first trade that closes afterwards is announced.
         /// </summary>
-        void tv(object s, EventArgs e) { RescanTerminals(true); H.Poll(); H.Build(); NotifyNewTrades(); Recompute(true); OnTick(); Backup.AutoDaily();
+        void StartUp(object s, EventArgs e) { RescanTerminals(true); H.Poll(); H.Build(); NotifyNewTrades(); Recompute(true); OnTick(); Backup.AutoDaily();
             // The LORVOTIA_PAGE environment variable can open a named page at startup; unknown
             // names are ignored.
             string env = Environment.GetEnvironmentVariable("LORVOTIA_PAGE"); if (!string.IsNullOrEmpty(env) && pages.ContainsKey(env)) Show(env);
@@ -380,13 +380,13 @@ namespace LORVOTIA
         /// <summary>
         /// Minimizing hides the window to the tray only when the tray setting is on.
         /// </summary>
-        void tw(object s, EventArgs e) { if (!restoring && WindowState == FormWindowState.Minimized && S.Settings.Flag("tray", false)) { Hide(); tray.Visible = true; } }
+        void HideToTray(object s, EventArgs e) { if (!restoring && WindowState == FormWindowState.Minimized && S.Settings.Flag("tray", false)) { Hide(); tray.Visible = true; } }
 
         /// <summary>
         /// Each shutdown step has its own catch, so a failed diary save still lets the tray icon be
         /// removed, and closing is never blocked.
         /// </summary>
-        void tx(object s, FormClosingEventArgs e) { try { if (diaryDirty) SaveDiary(); } catch { } try { tray.Visible = false; tray.Dispose(); } catch { } }
+        void ShutDown(object s, FormClosingEventArgs e) { try { if (diaryDirty) SaveDiary(); } catch { } try { tray.Visible = false; tray.Dispose(); } catch { } }
 
         /// <summary>
         /// ToString returns Text, so list controls show Text while code reads Key.

@@ -121,11 +121,11 @@ namespace LORVOTIA
             BuildTray();
 
             var timer = new Timer { Interval = 1000 };
-            timer.Tick += tu;
-            Shown += tv;
+            timer.Tick += TimerTick;
+            Shown += StartUp;
             Shown += (s, e) => timer.Start();
-            Resize += tw;
-            FormClosing += tx;
+            Resize += HideToTray;
+            FormClosing += ShutDown;
             Disposed += (s, e) => timer.Dispose();
             Recompute(true);
             Show("dash");

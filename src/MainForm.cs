@@ -9,7 +9,7 @@ using System.Windows.Forms;
 
 namespace LORVOTIA
 {
-    // ===================== App model / state =====================
+    // ===================== Window, tray, pages and shared helpers =====================
     public partial class MainForm : Form
     {
         private void BuildTray()
@@ -28,7 +28,7 @@ namespace LORVOTIA
         /// <summary>
         /// The window is shown before its state is restored, so it comes back visible and
         /// normal-sized from a minimized tray state. Mono raises Resize inside Show while the
-        /// state still reads Minimized; restoring keeps tw from hiding the window again.
+        /// state still reads Minimized; restoring keeps HideToTray from hiding the window again.
         /// </summary>
         private void RestoreFromTray() { restoring = true; Show(); WindowState = FormWindowState.Normal; restoring = false; Activate(); }
 
