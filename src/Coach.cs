@@ -182,12 +182,12 @@ namespace LORVOTIA {
             // ---------------- Revenge sizing: next-trade lots after a loss vs after a win
             var aftL = new List<double>(); var aftW = new List<double>();
             foreach (var g in trades.GroupBy(x => x.Login)) {
-                var byC = g.OrderBy(x => x.OpenUtc).ToList();
+                var byOpen = g.OrderBy(x => x.OpenUtc).ToList();
                 // Pairs each trade with the one opened just before it on the same account. A
                 // losing predecessor puts this trade's lots in aftL; a break-even or winning one
                 // puts them in aftW. The first trade of each account has no predecessor and is
                 // skipped.
-                for (int i = 1; i < byC.Count; i++) (byC[i - 1].Net < 0 ? aftL : aftW).Add(byC[i].Lots);
+                for (int i = 1; i < byOpen.Count; i++) (byOpen[i - 1].Net < 0 ? aftL : aftW).Add(byOpen[i].Lots);
             }
             // Needs at least five samples on each side. Flags only when post-loss size is more
             // than 25% above post-win size. For example, 1.3 lots against 1.0 lots triggers it,
@@ -250,15 +250,15 @@ namespace LORVOTIA {
             }
 
             // ---------------- Journal-driven insights (if the trader has tagged trades)
-            var tagged = trades.Where(x => x.J != null && x.J.FollowedPlan == "Yes").ToList();
+            var followed = trades.Where(x => x.J != null && x.J.FollowedPlan == "Yes").ToList();
             var broke = trades.Where(x => x.J != null && (x.J.FollowedPlan == "No" || x.J.FollowedPlan == "Partly")).ToList();
             // The finding is always added once both groups have three trades. It is marked bad
             // only when breaking the plan averages worse, and info otherwise.
-            if (tagged.Count >= 3 && broke.Count >= 3) {
-                outl.Add(new Insight { Level = broke.Average(x => x.Net) < tagged.Average(x => x.Net) ? "bad" : "info", Area = "Journal",
-                    Title = "Following your plan is worth " + M(tagged.Average(x => x.Net) - broke.Average(x => x.Net), ccy) + " a trade",
-                    Impact = (broke.Average(x => x.Net) - tagged.Average(x => x.Net)) * broke.Count,
-                    Detail = "Trades where you followed the plan average " + M(tagged.Average(x => x.Net), ccy) + " (" + tagged.Count + " trades). When you did not: " + M(broke.Average(x => x.Net), ccy) + " (" + broke.Count + " trades)." });
+            if (followed.Count >= 3 && broke.Count >= 3) {
+                outl.Add(new Insight { Level = broke.Average(x => x.Net) < followed.Average(x => x.Net) ? "bad" : "info", Area = "Journal",
+                    Title = "Following your plan is worth " + M(followed.Average(x => x.Net) - broke.Average(x => x.Net), ccy) + " a trade",
+                    Impact = (broke.Average(x => x.Net) - followed.Average(x => x.Net)) * broke.Count,
+                    Detail = "Trades where you followed the plan average " + M(followed.Average(x => x.Net), ccy) + " (" + followed.Count + " trades). When you did not: " + M(broke.Average(x => x.Net), ccy) + " (" + broke.Count + " trades)." });
             }
 
             // Trades can carry several emotions, so one trade can count in several groups. The
@@ -295,13 +295,13 @@ namespace LORVOTIA {
             }
 
             // ---------------- Execution: exits seen on chart (MFE/MAE)
-            var goodWins = trades.Where(x => x.Net > 0 && !double.IsNaN(x.ExitEfficiency)).Select(x => x.ExitEfficiency).ToList();
+            var exitEffs = trades.Where(x => x.Net > 0 && !double.IsNaN(x.ExitEfficiency)).Select(x => x.ExitEfficiency).ToList();
             // ExitEfficiency is NaN when it can't be worked out, so those wins are left out before
             // averaging. The threshold means keeping less than 45% of the best open profit.
-            if (goodWins.Count >= MinGroup && goodWins.Average() < 0.45)
+            if (exitEffs.Count >= MinGroup && exitEffs.Average() < 0.45)
                 outl.Add(new Insight { Level = "warn", Area = "Exits", Impact = st.GrossWin * 0.2,
                     Title = "You exit winners early",
-                    Detail = "On winning trades you kept only " + Util.Pct(goodWins.Average() * 100) + " of the best open profit (MFE). A trailing stop or a partial close at target could add a lot." });
+                    Detail = "On winning trades you kept only " + Util.Pct(exitEffs.Average() * 100) + " of the best open profit (MFE). A trailing stop or a partial close at target could add a lot." });
 
             // A loser counts as given back when its best open profit reached at least the distance
             // from entry to stop, which is one R in price. This needs a stop, because R is
@@ -406,7 +406,7 @@ namespace LORVOTIA {
             // severity and then impact, this picks the costliest issue.
             var bad = ins.FirstOrDefault(i => i.Level == "bad") ?? ins.FirstOrDefault(i => i.Level == "warn");
             var good = ins.FirstOrDefault(i => i.Level == "good");
-            if (good != null) sb.Append("Strength: ").Append(good.Title.ToLowerInvariant().StartsWith("you") ? good.Title : good.Title).Append(". ");
+            if (good != null) sb.Append("Strength: ").Append(good.Title).Append(". ");
             if (bad != null) sb.Append("Fix first: ").Append(bad.Title).Append(".");
             return sb.ToString();
         }

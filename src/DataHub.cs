@@ -256,10 +256,10 @@ public class DataHub
    return m.StartBalance+topUps+pnl+cost;
   }
   if(any) return o.Values.Where(x=>!x.IsCost && x.Utc<utc).Sum(x=>x.Amount)+pnl+cost;
-  AcctInfo a2;
+  AcctInfo a;
   // With a terminal balance the start is that balance minus all closed net, e.g. 12000 - 1500 =
   // 10500; otherwise 10000.
-  double start=Accts.TryGetValue(login,out a2)&&a2.Balance>0?a2.Balance-eqAll:10000.0;
+  double start=Accts.TryGetValue(login,out a)&&a.Balance>0?a.Balance-eqAll:10000.0;
   return Math.Max(1,start)+pnl;
  }
 

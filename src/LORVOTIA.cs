@@ -193,7 +193,7 @@ namespace LORVOTIA
             op = Num(220, y, m.OpenPrice, card);
             y += 38;
 
-            card.Controls.Add(L("Exit price", 360, y + 3)); closeOnly.Add((Label)card.Controls[card.Controls.Count - 1]);
+            card.Controls.Add(L("Exit price", 360, y + 3)); closeOnly.Add(card.Controls[card.Controls.Count - 1]);
             cp = Num(460, y, m.ClosePrice, card); closeOnly.Add(cp);
             y += 38;
 
@@ -203,9 +203,9 @@ namespace LORVOTIA
             tp = Num(460, y, m.TP, card);
             y += 42;
 
-            card.Controls.Add(L("Net profit or loss", 18, y + 3)); closeOnly.Add((Label)card.Controls[card.Controls.Count - 1]);
+            card.Controls.Add(L("Net profit or loss", 18, y + 3)); closeOnly.Add(card.Controls[card.Controls.Count - 1]);
             pl = Num(220, y, m.NetPL, card); closeOnly.Add(pl);
-            card.Controls.Add(L("Fees and commission", 360, y + 3)); closeOnly.Add((Label)card.Controls[card.Controls.Count - 1]);
+            card.Controls.Add(L("Fees and commission", 360, y + 3)); closeOnly.Add(card.Controls[card.Controls.Count - 1]);
             fees = Num(520, y, Math.Abs(m.Fees), card); closeOnly.Add(fees);
             y += 38;
 
@@ -415,7 +415,7 @@ namespace LORVOTIA
     // The zip holds the whole data folder so nothing is lost if the computer is.
     public static class Backup
     {
-        // Write a timestamped zip of the data folder. Returns the new file's name.
+        // Write a timestamped zip of the data folder. Returns the new file's path.
         public static string Make()
         {
             Paths.Ensure();
@@ -439,9 +439,9 @@ namespace LORVOTIA
                     if (rel.StartsWith("backups", StringComparison.OrdinalIgnoreCase)) continue;
                     if (rel.EndsWith(".tmp")) continue;
                     var e = zip.CreateEntry(rel.Replace('\\', '/'), CompressionLevel.Optimal);
-                    using (var src = e.Open())
+                    using (var dst = e.Open())
                     using (var d = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                        d.CopyTo(src);
+                        d.CopyTo(dst);
                 }
             }
 

@@ -19,13 +19,13 @@ namespace LORVOTIA
             Add(cov, 1);
             Add(GroupTable("Setups", Group.By(t, x => x.J.Setup, risk).Where(g => g.Key != "(none)").OrderByDescending(g => g.Net).ToList(), true, 280), .5);
             Add(GroupTable("Followed the plan?", Group.By(t, x => x.J.FollowedPlan, risk).Where(g => g.Key != "(none)").OrderByDescending(g => g.Net).ToList(), true, 280), .5);
-            Add(GroupTable("Emotion before entry", Group.By(t, x => (IEnumerable<string>)x.J.EmotionsBefore, risk).Where(g => g.Key != "(none)").OrderByDescending(g => g.Net).ToList(), true, 300), .5);
-            Add(GroupTable("Emotion after exit", Group.By(t, x => (IEnumerable<string>)x.J.EmotionsAfter, risk).Where(g => g.Key != "(none)").OrderByDescending(g => g.Net).ToList(), true, 300), .5);
-            var mistakes = Group.By(t, x => (IEnumerable<string>)x.J.Mistakes, risk).Where(g => g.Key != "(none)").OrderBy(g => g.Net).ToList();
+            Add(GroupTable("Emotion before entry", Group.By(t, x => x.J.EmotionsBefore, risk).Where(g => g.Key != "(none)").OrderByDescending(g => g.Net).ToList(), true, 300), .5);
+            Add(GroupTable("Emotion after exit", Group.By(t, x => x.J.EmotionsAfter, risk).Where(g => g.Key != "(none)").OrderByDescending(g => g.Net).ToList(), true, 300), .5);
+            var mistakes = Group.By(t, x => x.J.Mistakes, risk).Where(g => g.Key != "(none)").OrderBy(g => g.Net).ToList();
             var mChart = new BarChart("What each mistake cost") { Height = 260 };
             mChart.SetData(mistakes.Select(m => m.Key), mistakes.Select(m => m.Net), mistakes.Select(m => m.Key + " · " + m.N + " times"));
             Add(mChart, .5);
-            Add(GroupTable("Tags", Group.By(t, x => (IEnumerable<string>)x.J.Tags, risk).Where(g => g.Key != "(none)").OrderByDescending(g => g.Net).ToList(), true, 260), .5);
+            Add(GroupTable("Tags", Group.By(t, x => x.J.Tags, risk).Where(g => g.Key != "(none)").OrderByDescending(g => g.Net).ToList(), true, 260), .5);
             // Unrated trades get an empty key. Sorting the star strings descending puts longer
             // strings first, so 5 stars come above 1 star.
             Add(GroupTable("Your rating of the trade", Group.By(t, x => x.J.Rating > 0 ? new string('★', x.J.Rating) : "", risk).Where(g => g.Key != "(none)").OrderByDescending(g => g.Key).ToList(), true, 240), .5);
@@ -39,7 +39,7 @@ namespace LORVOTIA
 
         void AnaBehaviour(List<Trade> t, double risk)
         {
-            var after = new List<Trade>();
+            var afterWin = new List<Trade>();
 
             var afterLoss = new List<Trade>();
 
@@ -55,7 +55,7 @@ namespace LORVOTIA
                 // of each login has no predecessor and lands in no list.
                 for (int i = 1; i < seq.Count; i++)
                 {
-                    if (seq[i - 1].Net != 0) (seq[i - 1].Net < 0 ? afterLoss : after).Add(seq[i]);
+                    if (seq[i - 1].Net != 0) (seq[i - 1].Net < 0 ? afterLoss : afterWin).Add(seq[i]);
 
                     // A revenge trade is one that opens within 15 minutes after a losing trade
                     // closes. The second check drops trades that opened before that close: their
@@ -69,7 +69,7 @@ namespace LORVOTIA
             var st = new List<Group>();
             // Grouping by a constant key gives a single group for the whole list, so [0] holds all
             // of it. The Count checks keep empty lists from producing a row.
-            if (after.Count > 0) st.Add(Rename(Group.By(after, x => "x", risk)[0], "After a winning trade"));
+            if (afterWin.Count > 0) st.Add(Rename(Group.By(afterWin, x => "x", risk)[0], "After a winning trade"));
             if (afterLoss.Count > 0) st.Add(Rename(Group.By(afterLoss, x => "x", risk)[0], "After a losing trade"));
             if (revenge.Count > 0) st.Add(Rename(Group.By(revenge, x => "x", risk)[0], "Within 15 min of a loss (revenge?)"));
             Add(GroupTable("What happens next", st, true, 200), .5);

@@ -27,18 +27,18 @@ public partial class MainForm : Form {
             var mo = new DateTime(today.Year, today.Month, 1);
             // Today, week and month are compared by the calendar day from DayOf, so a trade counts
             // in every period whose start it falls on or after.
-            double a = all.Where(t => f.DayOf(t) == today).Sum(t => t.Net);
-            double b = all.Where(t => f.DayOf(t) >= wk).Sum(t => t.Net);
-            double c = all.Where(t => f.DayOf(t) >= mo).Sum(t => t.Net);
+            double dayNet = all.Where(t => f.DayOf(t) == today).Sum(t => t.Net);
+            double weekNet = all.Where(t => f.DayOf(t) >= wk).Sum(t => t.Net);
+            double monthNet = all.Where(t => f.DayOf(t) >= mo).Sum(t => t.Net);
             double wtgt = f.S.Settings.Num("weekTarget", 0), mtgt = f.S.Settings.Num("monthTarget", 0), dloss = f.S.Settings.Num("dayLoss", 0);
             float y = 44;
             // The daily bar fills only on a loss: a −150 day against a 300 limit draws half the
             // bar; a winning day or no limit leaves it empty.
-            Row(g, ref y, "Today", a, dloss > 0 ? "limit −" + Util.Money(dloss) : "", dloss > 0 && a < 0 ? -a / dloss : 0, true);
+            Row(g, ref y, "Today", dayNet, dloss > 0 ? "limit −" + Util.Money(dloss) : "", dloss > 0 && dayNet < 0 ? -dayNet / dloss : 0, true);
             // Without a target the fraction is zero, so the bar stays empty instead of dividing by
             // zero.
-            Row(g, ref y, "This week", b, wtgt > 0 ? "target " + Util.Money(wtgt) : "no target", wtgt > 0 ? b / wtgt : 0, false);
-            Row(g, ref y, "This month", c, mtgt > 0 ? "target " + Util.Money(mtgt) : "no target", mtgt > 0 ? c / mtgt : 0, false);
+            Row(g, ref y, "This week", weekNet, wtgt > 0 ? "target " + Util.Money(wtgt) : "no target", wtgt > 0 ? weekNet / wtgt : 0, false);
+            Row(g, ref y, "This month", monthNet, mtgt > 0 ? "target " + Util.Money(mtgt) : "no target", mtgt > 0 ? monthNet / mtgt : 0, false);
         }
         void Row(Graphics g, ref float y, string lab, double v, string sub, double frac, bool danger) {
             Txt(g, lab, Theme.F(9, FontStyle.Bold), Theme.Text, 16, y);

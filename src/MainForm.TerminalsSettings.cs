@@ -115,8 +115,8 @@ namespace LORVOTIA
                 // name.
                 if (t.InstallDir == "")
                 {
-                    var e = H.Accts.Values.FirstOrDefault(a => t.DataDir != "" && string.Equals((a.DataPath ?? "").TrimEnd('\\'), t.DataDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase));
-                    who = e != null ? e.Broker : (t.Platform + " terminal  (" + (t.Name.Length > 8 ? t.Name.Substring(0, 8) : t.Name) + "…)");
+                    var acct = H.Accts.Values.FirstOrDefault(a => t.DataDir != "" && string.Equals((a.DataPath ?? "").TrimEnd('\\'), t.DataDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase));
+                    who = acct != null ? acct.Broker : (t.Platform + " terminal  (" + (t.Name.Length > 8 ? t.Name.Substring(0, 8) : t.Name) + "…)");
                 }
                 // The EA is installed but no account reports from this folder yet. This reminds
                 // the user that it still has to be attached to a chart.
@@ -394,8 +394,8 @@ namespace LORVOTIA
             // Lists are stored as one ";" separated string. Semicolons inside an entry become
             // commas so they cannot split it, lines are trimmed, and blank lines are dropped.
             // "a;b", "", " c " is stored as "a,b;c".
-            Func<TextBox, string> j = t => string.Join(";", t.Text.Replace("\r", "").Split('\n').Select(x => x.Trim().Replace(";", ",")).Where(x => x != ""));
-            S.Settings.Set("setups", j(sSetups)); S.Settings.Set("tags", j(sTags)); S.Settings.Set("emotions", j(sEmos)); S.Settings.Set("mistakes", j(sMistakes));
+            Func<TextBox, string> join = t => string.Join(";", t.Text.Replace("\r", "").Split('\n').Select(x => x.Trim().Replace(";", ",")).Where(x => x != ""));
+            S.Settings.Set("setups", join(sSetups)); S.Settings.Set("tags", join(sTags)); S.Settings.Set("emotions", join(sEmos)); S.Settings.Set("mistakes", join(sMistakes));
             S.SaveSettings();
             Toast("Lists saved.");
         }

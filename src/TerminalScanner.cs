@@ -125,27 +125,27 @@ public static class TerminalScanner {
                 } catch { }
             }
         }
-        foreach (var root0 in roots.Concat(ExtraFolders)) {
-            if (!Directory.Exists(root0)) {
+        foreach (var root in roots.Concat(ExtraFolders)) {
+            if (!Directory.Exists(root)) {
                 continue;
             }
             // The root itself is a candidate as well as each immediate subfolder; deeper folders
             // are not searched.
-            var candidates = new List<string> { root0 };
+            var candidates = new List<string> { root };
             try {
-                candidates.AddRange(Directory.GetDirectories(root0));
+                candidates.AddRange(Directory.GetDirectories(root));
             } catch { }
             foreach (var d in candidates) {
                 var exe = ExeIn(d);
                 if (exe == "") {
                     continue;
                 }
-                var plat2 = PlatformOf(d);
+                var plat = PlatformOf(d);
                 var t = new TerminalInfo {
                     InstallDir = d.TrimEnd('\\'), Exe = exe, Name = Path.GetFileName(d.TrimEnd('\\'))
                 };
-                if (plat2 != "") {                       // a portable terminal carries its own data folder
-                    t.Platform = plat2;
+                if (plat != "") {                        // a portable terminal carries its own data folder
+                    t.Platform = plat;
                     t.DataDir = d;
                     t.Portable = true;
                 } else {

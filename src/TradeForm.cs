@@ -138,8 +138,7 @@ public class TradeForm : DarkForm {
     // PutEntry; dirty is reset because a freshly loaded trade has no unsaved changes.
     t = trade; j = f.S.Entry(t.Key).Clone(); dirty = false;
 
-    string dir = t.SideText;
-    header.Text = t.Symbol + "   " + dir + "  " + t.Lots.ToString("0.00", Util.Inv) + "   ·   " + (t.Closed ? Util.Signed(t.Net) + " " + f.H.Currency(t.Login) : t.IsOpen ? "OPEN  " + Util.Signed(t.Net) : "PLANNED") + "   ·   " + f.H.Label(t.Login);
+    header.Text = t.Symbol + "   " + t.SideText + "  " + t.Lots.ToString("0.00", Util.Inv) + "   ·   " + (t.Closed ? Util.Signed(t.Net) + " " + f.H.Currency(t.Login) : t.IsOpen ? "OPEN  " + Util.Signed(t.Net) : "PLANNED") + "   ·   " + f.H.Label(t.Login);
     header.ForeColor = t.Closed ? Painted.PL(t.Net) : Theme.Text;
 
     // With no sequence, n is -1 and both navigation buttons end up disabled. The n >= 0 test comes
@@ -328,8 +327,8 @@ public class TradeForm : DarkForm {
     Paths.Ensure();
     // The trade key is reduced to letters and digits so it can be used in a file name. The
     // millisecond timestamp keeps two quick captures from sharing a name.
-    string sym = new string(t.Key.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
-    string name = sym + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", Util.Inv) + ".png";
+    string key = new string(t.Key.Select(c => char.IsLetterOrDigit(c) ? c : '_').ToArray());
+    string name = key + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss_fff", Util.Inv) + ".png";
     img.Save(Path.Combine(Paths.Shots, name), System.Drawing.Imaging.ImageFormat.Png);
     return name;
   }

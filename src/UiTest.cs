@@ -49,10 +49,10 @@ namespace LORVOTIA
                 Sample.JournalFake(st, hub);
 
                 var f = new MainForm();
-                string H = Environment.GetEnvironmentVariable("LORVOTIA_SHOT_H");
+                string shotH = Environment.GetEnvironmentVariable("LORVOTIA_SHOT_H");
                 // LORVOTIA_SHOT_H must parse as an integer; a bad value throws and is reported as
                 // a single error.
-                if (!string.IsNullOrEmpty(H)) { f.StartPosition = FormStartPosition.Manual; f.Location = new Point(0, 0); f.Size = new Size(1440, int.Parse(H)); }
+                if (!string.IsNullOrEmpty(shotH)) { f.StartPosition = FormStartPosition.Manual; f.Location = new Point(0, 0); f.Size = new Size(1440, int.Parse(shotH)); }
                 f.Show();
                 Pump(1500);
 
@@ -138,8 +138,7 @@ namespace LORVOTIA
                 // Live update: drop a new closed trade from a running EA
                 string fpath = Path.Combine(Paths.Common, "trades_" + Sample.Accounts[0].Login + ".txt");
                 // The close time is two hours in the future, so the trade sorts after every seeded
-                // one; with t0 at 1,700,007,200 the open time is 1,699,999,600, ten minutes
-                // earlier.
+                // one; the open time is ten minutes earlier.
                 long t0 = Util.ToUnix(DateTime.UtcNow) + 7200;
                 // The trade is appended to the file of the first sample account while the form is
                 // running, so finding Id 999999 afterwards shows that file changes are picked up
