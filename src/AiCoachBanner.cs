@@ -55,7 +55,7 @@ namespace LORVOTIA
                 }
                 g.Clip = oc;
                 oc.Dispose();
-                using (Pen edge = new Pen(Color.FromArgb(110, 212, 175, 55))) g.DrawPath(edge, gp);
+                using (Pen edge = new Pen(Color.FromArgb(110, Theme.Gold))) g.DrawPath(edge, gp);
             }
 
             // GALBENO brand emblem (hexagon + GALBENO + AI sparkle)

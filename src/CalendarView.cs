@@ -161,7 +161,7 @@ namespace LORVOTIA
                         // The opacity runs from 50 up to 200. For example, a day worth half of
                         // maxAbs gets 50 + 75 = 125.
                         int alpha = 50 + (int)(150 * Math.Min(1.0, Math.Abs(v) / maxAbs));
-                        fill = v >= 0 ? Color.FromArgb(alpha, 63, 185, 80) : Color.FromArgb(alpha, 248, 81, 73);
+                        fill = v >= 0 ? Color.FromArgb(alpha, Theme.Green) : Color.FromArgb(alpha, Theme.Red);
                     }
                     bool inMonth = d.Month == Month.Month;
                     using (var path = Theme.Round(r, 7))
@@ -187,7 +187,7 @@ namespace LORVOTIA
                         TxtC(g, Compact ? LineChart.Short(v) : Util.Signed(v), Theme.F(Compact ? 8 : 9.5f, FontStyle.Bold),
                             inMonth ? Theme.Text : Painted.PL(v), r.X + r.Width / 2f, r.Y + r.Height / 2f - 8);
                         if (!Compact && r.Height > 54)
-                            TxtC(g, n + (n == 1 ? " trade" : " trades"), Theme.F(7.5f), inMonth ? Color.FromArgb(220, 230, 237, 243) : Theme.Dim,
+                            TxtC(g, n + (n == 1 ? " trade" : " trades"), Theme.F(7.5f), inMonth ? Color.FromArgb(220, Theme.Text) : Theme.Dim,
                                 r.X + r.Width / 2f, r.Y + r.Height / 2f + 9);
                     }
                 }
@@ -196,8 +196,7 @@ namespace LORVOTIA
                 if (!Compact)
                 {
                     float x = grid.Right + 12, y = grid.Y + row * cellH + 3;
-                    var br2 = new RectangleF(x, y, 96, cellH - 6);
-                    using (var path = Theme.Round(br2, 7))
+                    using (var path = Theme.Round(new RectangleF(x, y, 96, cellH - 6), 7))
                         using (var b = new SolidBrush(Color.FromArgb(18, 22, 28))) g.FillPath(b, path);
                     Txt(g, "WEEK " + (row + 1), Theme.F(7, FontStyle.Bold), Theme.Dim, x + 8, y + 6);
                     if (weekTrades > 0)

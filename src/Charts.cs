@@ -125,7 +125,7 @@ namespace LORVOTIA
                         // The opacity runs from 45 up to 235. For example, a cell worth half of
                         // the largest absolute value gets 45 + 95 = 140.
                         int a = 45 + (int)(190 * Math.Min(1.0, Math.Abs(V[r, c]) / m));
-                        col = V[r, c] >= 0 ? Color.FromArgb(a, 63, 185, 80) : Color.FromArgb(a, 248, 81, 73);
+                        col = V[r, c] >= 0 ? Color.FromArgb(a, Theme.Green) : Color.FromArgb(a, Theme.Red);
                     }
                     using (var b = new SolidBrush(col)) g.FillRectangle(b, rc);
                     if (r == hr && c == hc) using (var p = new Pen(Theme.Gold)) g.DrawRectangle(p, rc.X, rc.Y, rc.Width, rc.Height);
