@@ -10,7 +10,7 @@ namespace LORVOTIA
         public string Setup = "";
         public string Notes = "", Lessons = "";
         public int Rating;                       // 1-5, 0 = unrated
-        public string FollowedPlan = "";         // Yes/Partially/No
+        public string FollowedPlan = "";         // Yes/Partly/No
         public List<string> Tags = new List<string>();
         public List<string> EmotionsBefore = new List<string>(), EmotionsAfter = new List<string>(), Mistakes = new List<string>();
         public List<string> Shots = new List<string>();

@@ -11,7 +11,7 @@ namespace LORVOTIA {
 
 public partial class MainForm {
 
-    // --- Dashboard ---
+    // --- Portfolio ---
 
     void RefreshPortfolio() {
         // portfolio: account tiles
@@ -51,11 +51,10 @@ public partial class MainForm {
         pByAcct.Invalidate();
 
         // open exposure by instrument
-        Donut dunEx = pExposure;
         var exposure = Sel.Where(t => t.IsOpen).GroupBy(t => t.Instrument + (t.Side > 0 ? " long" : " short"))
             .Select(g => Tuple.Create(g.Key, g.Sum(t => t.Lots))).ToList();
-        dunEx.Slices = exposure;
-        dunEx.Invalidate();
+        pExposure.Slices = exposure;
+        pExposure.Invalidate();
 
         // correlation table between accounts (daily P/L)
         pCorr.Columns.Clear();
